@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using Cyritor.Shared;
+
+namespace Cyritor.Events
+{
+    /// <summary>
+    /// Event data carrying previews of the model files that changed.
+    /// </summary>
+    public class UpdateModelEventArgs : EventArgs
+    {
+        public UpdateModelEventArgs(System.Collections.Generic.IReadOnlyList<ModelFilePreviewDto> models) 
+        {
+            this.Models = models;
+        }
+
+        public System.Collections.Generic.IReadOnlyList<ModelFilePreviewDto> Models { get; }
+
+    }
+}

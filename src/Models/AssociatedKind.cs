@@ -1,0 +1,10 @@
+namespace Cyritor.Models;
+
+/// <summary>
+/// Whether a value belongs to an element instance or its type.
+/// </summary>
+public enum AssociatedKind
+{
+    Instance,
+    Type
+}

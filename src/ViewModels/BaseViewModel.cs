@@ -1,0 +1,25 @@
+using System.ComponentModel;
+using Cyritor.Shared;
+
+namespace Cyritor.ViewModels
+{
+	public class BaseViewModel : INotifyPropertyChanged
+	{
+		public event PropertyChangedEventHandler PropertyChanged;
+
+		/// <summary>
+		/// The handler is copied to a local first, so a subscriber removed on another thread cannot
+		/// cause a null call.
+		/// </summary>
+		protected void OnPropertyChanged(string propertyName)
+		{
+			var handler = PropertyChanged;
+			handler?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+		}
+
+		public static string GetCollaboratorName(CollaboratorDto dto)
+		{
+			return dto.DisplayName;
+		}
+	}
+}

@@ -1,0 +1,414 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+
+using Cyritor.Models;
+using Cyritor.Events;
+using Cyritor.Services;
+
+using Cyritor.Views;
+using Cyritor.Class;
+using Cyritor.Commands;
+
+using Cyritor.Interface;
+using Cyritor.Controller;
+
+using Cyritor.Shared;
+using Cyritor.Shared.Classes;
+using Cyritor.Shared.Interfaces.Services;
+using Cyritor.Shared.Services;
+using System.Collections.Generic;
+using System.Windows;
+using Cyritor.Shared.Descriptors;
+using Microsoft.Win32;
+
+using DtosLabelType = client_dtos.Dtos.LabelType;
+
+namespace Cyritor.ViewModels {
+  public class CyritorViewModel : BaseViewModel {
+    private const string CYRITOR = "Cyritor";
+    private const string REVIT = "Revit";
+    private const string ENABLEUSERDEFINED = "EnableUserDefined";
+    private const string USERDEFINEDFILE = "UserDefinedFile";
+    private const string PROPERTYSETSPLITOR = "PropertySet:";
+
+    private readonly CyritorController m_cyritorController;
+    private readonly Setting m_setting;
+
+    private SyncService m_syncService;
+
+    private Page m_scene;
+
+    #region Properties
+
+    public static ResourceDictionary LanguageResource { get; private set; }
+
+    public static Language Language { get; private set; }
+
+    public static BitmapImage DefaultImage { get; private set; }
+
+    public IReadOnlyList<CollaboratorGroupDto> Roles { get; private set; } = new List<CollaboratorGroupDto>();
+
+    public static IAppMain AppMain { get; private set; }
+
+    public IApiService ApiService => m_cyritorController.ApiService;
+
+    public IAuthService AuthService => m_cyritorController.AuthService;
+
+    public IStorageService StorageService => m_cyritorController.StorageService;
+
+    public ISyncService SyncService => m_syncService;
+    
+    public string VersionInfo { get; }
+
+    public Version LatestVersion { get; private set; }
+
+    public IReadOnlyList<LabelDto> DisciplineDtos { get; private set; } = null;
+    public IReadOnlyList<LabelDto> BuildingDtos { get; private set; } = null;
+    public IReadOnlyList<LabelDto> FloorDtos { get; private set; } = null;
+
+    public static IReadOnlyList<LabelDto> Prirorities { get; private set; } = new List<LabelDto>();
+    public static IReadOnlyList<LabelDto> Statues { get; private set; } = new List<LabelDto>();
+    public static IReadOnlyList<LabelDto> Types { get; private set; } = new List<LabelDto>();
+
+    public static Dictionary<string,Color> StatusColorMap { get; private set; } = new Dictionary<string, Color>();
+    public static Dictionary<string,Color> TypeColorMap { get; private set; } = new Dictionary<string, Color>();
+
+    public Page Scene {
+      get => m_scene;
+      set {
+        m_scene = value;
+        OnPropertyChanged("Scene");
+      }
+    }
+
+    #region Revit property
+
+    public static bool EnableUserDefined { get; private set; } = false;
+
+    public static string UserDefinedFilePath { get; private set; } = string.Empty;
+
+    public static Dictionary<string, CustomPropertySet> PropertySetDictionary { get; private set; } = new Dictionary<string, CustomPropertySet>();
+    #endregion
+
+    #endregion
+
+    #region Constructors
+
+    /// <summary>
+    /// The language dictionary and default image are set before anything that may show text or
+    /// images; ReadRegistry comes last so saved property-set mappings load at startup.
+    /// </summary>
+    public CyritorViewModel(IAppMain appMain) {
+      m_setting = new Setting(appMain.AppPath, appMain.Language);
+      RetrieveLanguageDictionary(m_setting.Language);
+      Language = m_setting.Language;
+      SetDefaultImage();
+
+      m_cyritorController = new CyritorController(m_setting);
+      AppMain = appMain;
+
+      VersionInfo = m_setting.GetVersionInfo();
+
+      ReadRegistry();
+    }
+    #endregion
+
+    #region Methods
+
+    #region Revit
+
+    /// <summary>
+    /// Stores the flag under HKCU\Cyritor\Revit, creating the keys if absent, so it survives
+    /// restarts.
+    /// </summary>
+    public static void SetEnableUserDefined(bool userDefined) {
+      EnableUserDefined = userDefined;
+      using (var subKey1 = Registry.CurrentUser.CreateSubKey(CYRITOR))
+      using (var subKey2 = subKey1.CreateSubKey(REVIT)) {
+        subKey2.SetValue(ENABLEUSERDEFINED, userDefined);
+      }
+    }
+
+    public static void SetUserDefinedFile(string filePath) {
+      UserDefinedFilePath = filePath;
+      using (var subKey1 = Registry.CurrentUser.CreateSubKey(CYRITOR))
+      using (var subKey2 = subKey1.CreateSubKey(REVIT)) {
+        subKey2.SetValue(USERDEFINEDFILE, filePath);
+      }
+    }
+    #endregion
+
+    public void GotoLoginPage() {
+      CreateSyncService();
+      Scene = new LoginPage(this);
+    }
+
+    public void GotoProjectPage() {
+      Scene = new ProjectPage(this);
+    }
+
+    /// <summary>
+    /// Issue descriptors load in the background without being awaited; the container page opens
+    /// only when discipline, building and floor labels all arrived non-null.
+    /// </summary>
+    public async void GotoContainerPage(ProjectDto project) {
+      GetIssueDescriptorsAsync();
+      await GetMetaDataAsync(project)
+                .ContinueWith(r => {
+                  if (r.Result) {
+                    Scene = new ContainerPage(this, project);
+                  }
+                }, TaskScheduler.FromCurrentSynchronizationContext())
+                .ConfigureAwait(false);
+    }
+
+    public void Dispose() {
+      if (m_syncService != null) {
+        m_syncService.Dispose();
+      }
+    }
+
+    /// <summary>
+    /// Throws if the server returns a string that is not a valid version, e.g. "2.1" parses but
+    /// "abc" does not.
+    /// </summary>
+    public async Task<bool> IsUpgradable() {
+      var version = await ApiService
+                            .GetVersionInfoAsync(m_setting.GetUpdatedVersionUrl())
+                            .ConfigureAwait(false);
+      LatestVersion = new Version(version);
+      return LatestVersion > m_setting.GetCurrentVersion();
+    }
+
+    private async Task<bool> GetMetaDataAsync(ProjectDto project) {
+      var roles = await SyncService
+                            .IssueController
+                            .m_apiService
+                            .GetListAsync<CollaboratorGroupDto>("collaboratorgroup", null)
+                            .ConfigureAwait(false);
+      Roles = roles;
+
+      var disciplines = await SyncService
+                              .IssueController
+                              .GetLabelsDtoAsync(DtosLabelType.Discipline, project.Id)
+                              .ConfigureAwait(false);
+      DisciplineDtos = disciplines;
+      var buildings = await SyncService.IssueController
+                             .GetLabelsDtoAsync(DtosLabelType.Building, project.Id)
+                             .ConfigureAwait(false);
+      BuildingDtos = buildings;
+      var floors = await SyncService.IssueController
+                          .GetLabelsDtoAsync(DtosLabelType.Floor, project.Id)
+                          .ConfigureAwait(false);
+      FloorDtos = floors;
+
+      return DisciplineDtos != null
+        && BuildingDtos != null
+        && FloorDtos != null;
+    }
+
+    /// <summary>
+    /// Any previous sync service is disposed before a new one is made, so each return to the login
+    /// page starts with fresh sync state.
+    /// </summary>
+    private void CreateSyncService() {
+      Dispose();
+      m_syncService = new SyncService(m_cyritorController);
+    }
+
+    private void RetrieveLanguageDictionary(Language language) {
+      string source = "/Cyritor;component/Resources/Language_en.xaml";
+      if (language == Language.German) {
+        source = "/Cyritor;component/Resources/Language_de.xaml";
+      }
+      LanguageResource = new ResourceDictionary
+      {
+                Source = new Uri(source, UriKind.Relative)
+      };
+    }
+
+    private void SetDefaultImage() {
+      var defaultImage = new BitmapImage();
+      defaultImage.BeginInit();
+      defaultImage.UriSource = new Uri(@"pack://application:,,,/Cyritor;component/" +
+                                       "/Resources/sample.png",
+                                       UriKind.Absolute);
+      defaultImage.CacheOption = BitmapCacheOption.OnLoad;
+      defaultImage.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
+      defaultImage.EndInit();
+
+      DefaultImage = defaultImage;
+    }
+
+    /// <summary>
+    /// The color maps are cleared first so labels from the previous project do not remain;
+    /// duplicate or empty names keep only the first entry.
+    /// </summary>
+    private async void GetIssueDescriptorsAsync() {
+      StatusColorMap.Clear();
+      TypeColorMap.Clear();
+      Prirorities = await m_syncService.IssueController
+                             .GetLabelsDtoAsync(DtosLabelType.Priority)
+                             .ConfigureAwait(false);
+      Statues = await m_syncService.IssueController
+                          .GetLabelsDtoAsync(DtosLabelType.Status)
+                          .ConfigureAwait(false);
+      foreach (var item in Statues) {
+        if (!string.IsNullOrEmpty(item.Name)
+          && StatusColorMap.ContainsKey(item.Name) == false) {
+          StatusColorMap.Add(item.Name, GetColorFromVisoColor(item.Color));
+        }
+      }
+      Types = await m_syncService.IssueController
+                          .GetLabelsDtoAsync(DtosLabelType.Type)
+                          .ConfigureAwait(false);
+      foreach (var item in Types) {
+        if (!string.IsNullOrEmpty(item.Name)
+          && TypeColorMap.ContainsKey(item.Name) == false) {
+          TypeColorMap.Add(item.Name, GetColorFromVisoColor(item.Color));
+        }
+      }
+    }
+
+    /// <summary>
+    /// Accepts "#RRGGBB" or "#RRGGBBAA"; for 4 bytes the fourth is ignored. Any other length yields
+    /// black, e.g. "#ABC" gives 2 bytes and black.
+    /// </summary>
+    private Color GetColorFromVisoColor(string clr) {
+      Color result;
+
+      var tmp = clr.Replace("#", "").Trim();
+      var colors = StringToByteArray(tmp);
+      if (colors.Length == 3) {
+        result = Color.FromRgb(colors[0], colors[1], colors[2]);
+      } else if (colors.Length == 4) {
+        result = Color.FromRgb(colors[0], colors[1], colors[2]);
+      } else {
+        result = Color.FromRgb(0, 0, 0);
+      }
+
+      return result;
+    }
+
+    /// <summary>
+    /// Reads two hex digits per byte, e.g. "FF8000" gives 255,128,0. An odd length throws on the
+    /// last Substring.
+    /// </summary>
+    private byte[] StringToByteArray(string hex) {
+      return Enumerable.Range(0, hex.Length)
+                       .Where(x => x % 2 == 0)
+                       .Select(x => Convert.ToByte(hex.Substring(x, 2), 16))
+                       .ToArray();
+    }
+
+    private void ReadRegistry() {
+      var rootKey = Registry.CurrentUser.OpenSubKey(CYRITOR);
+      if (rootKey != null) {
+        var appKey = rootKey.OpenSubKey(REVIT, true);
+        if (appKey != null) {
+          EnableUserDefined = Convert.ToBoolean(appKey.GetValue(ENABLEUSERDEFINED, false));
+
+          UserDefinedFilePath = (string)appKey.GetValue(USERDEFINEDFILE, string.Empty);
+          if (!string.IsNullOrEmpty(UserDefinedFilePath)) {
+            // A saved path whose file no longer exists is cleared in the registry; parsing then
+            // finds the empty path and only clears the dictionary.
+            if (!File.Exists(UserDefinedFilePath)) {
+              UserDefinedFilePath = string.Empty;
+              appKey.SetValue(USERDEFINEDFILE, string.Empty);
+            }
+            ParseUserDefinedFile();
+          }
+        }
+      }
+    }
+
+    public static bool IsActionAllowed(CollaboratorRoleDefinitionDto role, RoleAction action) {
+      var tmp = role.Actions.FirstOrDefault(a => a.Action == action);
+      if (tmp == null) {
+        return false;
+      }
+
+      return tmp.IsAllowed;
+    }
+
+    /// <summary>
+    /// File format is tab-separated: a "PropertySet:" line opens a set, following lines add
+    /// properties, and a blank line closes it. A set never closed by a blank line is dropped.
+    /// </summary>
+    private static void ParseUserDefinedFile() {
+      PropertySetDictionary.Clear();
+      if (string.IsNullOrEmpty(UserDefinedFilePath)) return;
+
+      using (var sr = new StreamReader(UserDefinedFilePath)) {
+        string line;
+        CustomPropertySet temp = null;
+        while ((line = sr.ReadLine()) != null) {
+          var subTexts = line.Split(new char[] { '\t' }, StringSplitOptions.RemoveEmptyEntries);
+          switch (GetLineKind(subTexts)) {
+            case LineKind.Start:
+              temp = CreatePropertySet(subTexts);
+              break;
+            case LineKind.Content:
+              if (temp != null) {
+                SetPropertySetContent(temp, subTexts);
+              }
+              break;
+            case LineKind.End:
+              if (temp != null) {
+                // Add throws if two sets share a name.
+                PropertySetDictionary.Add(temp.PropertySetName, temp);
+                temp = null;
+              }
+              break;
+          }
+        }
+        sr.Close();
+      }
+    }
+
+    /// <summary>
+    /// Each content line needs at least two fields; a third names the Revit property, otherwise the
+    /// IFC name is reused.
+    /// </summary>
+    private static void SetPropertySetContent(CustomPropertySet propertySet, string[] subTexts) {
+      var aPropery = new PropertyMap();
+      aPropery.IFCProperty = subTexts[0];
+      aPropery.Type = subTexts[1];
+      aPropery.RevitProperty = subTexts.Length == 3 ? subTexts[2] : subTexts[0];
+
+      propertySet.Properties.Add(aPropery);
+    }
+
+    /// <summary>
+    /// A start line needs four fields: marker, set name, "I" for instance or anything else for
+    /// type, and comma-separated IFC element names.
+    /// </summary>
+    private static CustomPropertySet CreatePropertySet(string[] subTexts) {
+      var propertySet = new CustomPropertySet();
+      propertySet.PropertySetName = subTexts[1];
+      propertySet.Kind = subTexts[2] == "I" ? AssociatedKind.Instance : AssociatedKind.Type;
+      propertySet.IfcElements = subTexts[3].Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+
+      return propertySet;
+    }
+
+    /// <summary>
+    /// A line with no non-empty fields, including one of only tabs, counts as a set end.
+    /// </summary>
+    private static LineKind GetLineKind(string[] items) {
+      if (items.Any()) {
+        var compared = string.Compare(items[0], PROPERTYSETSPLITOR, StringComparison.InvariantCultureIgnoreCase);
+        if (compared != 0) return LineKind.Content;
+
+        return LineKind.Start;
+      }
+      return LineKind.End;
+    }
+    #endregion
+  }
+}
