@@ -16,10 +16,10 @@ public class Setting : IClientSetting, IClientConfiguration
     public string AppPath => m_appPath;
 
     /// <summary>
-    /// ApiUrl is fixed, so the internal and prerelease branches below only apply if this value is
-    /// changed.
+    /// CYRITOR_API_URL, when set, points the panel at another service; otherwise ApiUrl is fixed,
+    /// so the internal and prerelease branches below only apply if this value is changed.
     /// </summary>
-    public string ApiUrl => "https://api.planhub.example/api/";
+    public string ApiUrl => Environment.GetEnvironmentVariable("CYRITOR_API_URL") ?? "https://api.planhub.example/api/";
 
     [DefaultValue("https://internal-web.planhub.example")]
     public string WebclientUrl
@@ -28,7 +28,7 @@ public class Setting : IClientSetting, IClientConfiguration
         set;
     }
 
-    public string SyncUrl => "https://sync.planhub.example/";
+    public string SyncUrl => Environment.GetEnvironmentVariable("CYRITOR_SYNC_URL") ?? "https://sync.planhub.example/";
 
     [DefaultValue("cache\\")]
     public string CacheFolder
@@ -96,7 +96,7 @@ public class Setting : IClientSetting, IClientConfiguration
             type = "prerelease";
         }
 
-        return "https://update.planhub.example/revit/" + type + "/currentversion";
+        return (Environment.GetEnvironmentVariable("CYRITOR_UPDATE_URL") ?? "https://update.planhub.example/") + "revit/" + type + "/currentversion";
     }
 
     public Version GetCurrentVersion()

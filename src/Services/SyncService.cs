@@ -242,6 +242,9 @@ namespace Cyritor.Services
                                 await UpdateIssueAsync(issueIds, OperationType.Update).ConfigureAwait(false);
                             }
                             break;
+                        case DataType.Project:
+                            await UpdateProjectAsync().ConfigureAwait(false);
+                            break;
                         // Viewpoint and Marker notices are accepted but raise no event.
                         case DataType.Viewpoint:
                             break;

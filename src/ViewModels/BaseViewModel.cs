@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using Cyritor.Shared;
 
 namespace Cyritor.ViewModels
@@ -11,7 +12,7 @@ namespace Cyritor.ViewModels
 		/// The handler is copied to a local first, so a subscriber removed on another thread cannot
 		/// cause a null call.
 		/// </summary>
-		protected void OnPropertyChanged(string propertyName)
+		protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
 		{
 			var handler = PropertyChanged;
 			handler?.Invoke(this, new PropertyChangedEventArgs(propertyName));

@@ -1,6 +1,4 @@
 using Cyritor.Commands;
-using Cyritor.CustomControls.PopUpControl;
-using Cyritor.CustomControls.PopUpControl.ViewModels;
 using System.Windows;
 
 namespace Cyritor.ViewModels;

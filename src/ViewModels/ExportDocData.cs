@@ -175,7 +175,7 @@ namespace Cyritor.ViewModels
 				File.Move(file, path2);
 			(NetError res, IReadOnlyList<DocumentVersionDto> list) = await m_controller.UploadDocumentAsync(path2, m_project.Id, SelectedFolder.Id).ConfigureAwait(false);
 
-			if (res == NetError.None)
+			if (res == NetError.NoError)
 			{
 				var document = list.FirstOrDefault();
 				if (document == null)

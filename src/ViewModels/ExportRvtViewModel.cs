@@ -95,11 +95,14 @@ namespace Cyritor.ViewModels
             InitializeAsync();
         }
 
-        private void InitializeAsync()
+        private async void InitializeAsync()
         {
             try
             {
-                List<DocumentVersionDto> docVersions = new();
+                FolderDatas = m_parent.FolderDatas;
+                List<DocumentVersionDto> docVersions = (await m_controller
+                    .GetDtoByEndpointAsync<IReadOnlyList<DocumentVersionDto>>("documentVersion")
+                    .ConfigureAwait(false)).ToList();
                 GetDocDatas(docVersions);
             }
             catch (Exception ex)

@@ -1,17 +1,19 @@
 using MongoDB.Bson;
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Text.Json;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using Cyritor.Commands;
 using Cyritor.Models;
 using Cyritor.Shared;
-using Cyritor.Shared.BaseObjectDto;
+using Cyritor.Shared.Classes;
 using Cyritor.Shared.Descriptors;
 using Cyritor.Shared.Filters;
 using Cyritor.Shared.PersistDto;
-using Cyritor.Shared.SubjectDisplayDto;
 
 namespace Cyritor.ViewModels;
 
@@ -333,10 +335,33 @@ public class IssueFilterViewModel : BaseViewModel
     /// Sends the current selection to the issue list; Reset sends null, which later rebuilds the
     /// initial filter.
     /// </summary>
-    private void ApplyFilter(object obj)
+    private async void ApplyFilter(object obj)
     {
         var filterData = GetIssueFilterSettingDto();
+        await SaveFilterAsync();
         m_parent.OpenIssueListScene(filterData);
+        // The list keeps the saved id, so the next Apply changes the same saved filter.
+        if (m_parent.SubScene.DataContext is IssueListViewModel list)
+            list.QueryId = m_queryId;
+    }
+
+    /// <summary>
+    /// Creates the saved filter while no query id is known, otherwise changes it.
+    /// </summary>
+    private async Task SaveFilterAsync()
+    {
+        var apiService = m_parent.SyncService.IssueController.m_apiService;
+        try
+        {
+            var saved = string.IsNullOrEmpty(m_queryId)
+                ? await apiService.PostAsync<PersistsQueryFilterDto, QueryFilterDto>(GetPersistQueryDto())
+                : await apiService.PatchAsync<PersistsQueryFilterDto, QueryFilterDto>(GetPersistQueryDto());
+            m_queryId = saved.Id;
+        }
+        catch (Exception e) when (e is ApiRequestException or HttpRequestException)
+        {
+            Log.Error(e.ToString());
+        }
     }
 
     private void ResetFilter(object obj)

@@ -41,7 +41,7 @@ public class IssueListViewModel : BaseViewModel
     public ICommand SelectItemCommand { get; }
 
     public IssueFilterSettingsDto IssueFilterDto { get; set; }
-    public string QueryId { get; private set; }
+    public string QueryId { get; set; }
     
 
     /// <summary>
@@ -169,6 +169,7 @@ public class IssueListViewModel : BaseViewModel
         SelectedViewpointVisualMode = ViewpointVisualModeOptions[0];
         
         m_syncService.IssueUpdated += OnIssueUpdated;
+        GetInitialIssuesAsync();
     }
 
     public void ListenScrollEvent(bool isMouseDown, ScrollViewer sw)
@@ -269,7 +270,7 @@ public class IssueListViewModel : BaseViewModel
         var queryFilterDto = (await m_syncService.IssueController
                 .GetDtoByEndpointAsync<IReadOnlyList<QueryFilterDto>>(endpoint)
                 .ConfigureAwait(false))
-            .FirstOrDefault(q => q.Type == QueryFilterType.Issues
+            .FirstOrDefault(q => q.Type == QueryFilterType.Issue
                 && q.CreatorId == m_syncService.CurrentCollaborator.Id
                 && q.Name == "Revit-IssueFilter");
        
@@ -296,7 +297,7 @@ public class IssueListViewModel : BaseViewModel
     {
         // Additions and updates reset paging to the first page; other operation types reload the
         // current page.
-        if (e.OperationType == Shared.Enums.Sync.OperationType.Add
+        if (e.OperationType == Shared.Enums.Sync.OperationType.Create
             || e.OperationType == Shared.Enums.Sync.OperationType.Update)
         {
             m_skip = 0;

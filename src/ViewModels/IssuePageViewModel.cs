@@ -1,5 +1,4 @@
 using Cyritor.Commands;
-using Cyritor.Enums;
 using Cyritor.Events;
 using Cyritor.Models;
 using Cyritor.Shared.Descriptors;

@@ -1,8 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
 using Cyritor.Commands;
-using Cyritor.CustomControls.PopUpControl;
-using Cyritor.CustomControls.PopUpControl.ViewModels;
 using Cyritor.Shared;
 
 namespace Cyritor.ViewModels;

@@ -1,6 +1,4 @@
 using Cyritor.Commands;
-using Cyritor.CustomControls.PopUpControl;
-using Cyritor.CustomControls.PopUpControl.ViewModels;
 using Cyritor.Shared.Descriptors;
 using System.Windows;
 
