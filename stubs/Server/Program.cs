@@ -10,6 +10,7 @@ using Cyritor.Shared.DocumentVersion;
 using Cyritor.Shared.Enums.Sync;
 using Cyritor.Shared.PersistDto;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.SignalR;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
@@ -89,6 +90,62 @@ api.MapGet("project/{id}/label", (HttpContext c, string id) =>
         var project = S.Project(S.Auth(c, false), id);
         return Results.Ok(Q(c, S.Labels.Where(l => l.ProjectId == project.Id)));
     }
+});
+
+// Changes the service's other clients make, each sent to the watchers like the panel's own
+api.MapPost("label", async (HttpContext c, LabelDto dto) =>
+{
+    string projectId;
+    lock (S)
+    {
+        projectId = S.Auth(c).ProjectId;
+        dto.Id = Store.NewId();
+        dto.ProjectId = projectId;
+        S.Labels.Add(dto);
+    }
+
+    if (dto.LabelType == client_dtos.Dtos.LabelType.Tag)
+    {
+        await sync.Project(projectId, Sync.Added(DataType.Tag, dto.Id));
+    }
+
+    return Results.Ok(dto);
+});
+api.MapPost("folder", async (HttpContext c, SeedFolder folder) =>
+{
+    string projectId;
+    lock (S)
+    {
+        projectId = S.Auth(c).ProjectId;
+        folder.Id = Store.NewId();
+        folder.ProjectId = projectId;
+        S.Folders.Add(folder);
+    }
+
+    await sync.Project(projectId, Sync.Added(DataType.Folder, folder.Id));
+    return Results.Ok(S.ToFolderDto(folder, false));
+});
+api.MapPatch("project/{id}", async (HttpContext c, string id, ProjectDto dto) =>
+{
+    lock (S)
+    {
+        S.Project(S.Auth(c, false), id).Name = dto.Name;
+    }
+
+    await sync.Project(id, Sync.Updated(DataType.Project, new[] { id }));
+    return Results.Ok(dto);
+});
+api.MapPatch("user/current", async (HttpContext c, UserDto dto, IHubContext<SyncHub> hub) =>
+{
+    string userId;
+    lock (S)
+    {
+        var user = S.Auth(c, false).User;
+        (userId, user.FirstName, user.LastName) = (user.Id, dto.FirstName, dto.LastName);
+    }
+
+    await hub.Clients.Group("user:" + userId).SendAsync("UserChanged", new Cyritor.Shared.Sync.UserChangedDto { UserId = userId });
+    return Results.Ok(dto);
 });
 
 // Issues, comments, viewpoints, the issue log and mails
@@ -237,7 +294,7 @@ api.MapPatch("documentVersion/import", async (HttpContext c, PersistDocumentVers
         result = S.Import(who, dto);
     }
 
-    await sync.Project(projectId, Sync.Added(DataType.ModelFile, result.File.Id));
+    await sync.Project(projectId, Sync.Added(DataType.ModelFile, result.File.Id), Sync.Updated(DataType.Process, new[] { result.Version.Id }));
     return Results.Ok(result.Version);
 });
 api.MapPost("documentVersion/download", (HttpContext c, [FromBody] string[] ids) =>
