@@ -55,8 +55,7 @@ namespace Cyritor.Helper
         }
 
         /// <summary>
-        /// Property names are matched without regard to case, with or without an "issue" prefix or
-        /// an "Id(s)" suffix.
+        /// Property names are the service's field names, matched without regard to case.
         /// </summary>
         private void SetFieldChange(IssueHistory history, IssueLogEntryDto entry)
         {
@@ -65,63 +64,45 @@ namespace Cyritor.Helper
             switch (entry.PropertyName?.ToLowerInvariant())
             {
                 case "title":
-                case "name":
                     SetContent(history, "LogTitleChanged", oldValue, newValue);
                     break;
                 case "description":
                     SetContent(history, "LogDescriptionChanged", oldValue, newValue);
                     break;
                 case "issuestatus":
-                case "status":
-                case "statusid":
                     SetContent(history, "LogStatusChanged", LabelNames(CyritorViewModel.Statues, oldValue), LabelNames(CyritorViewModel.Statues, newValue));
                     break;
                 case "issuepriority":
-                case "priority":
-                case "priorityid":
                     SetContent(history, "LogPriorityChanged", LabelNames(CyritorViewModel.Prirorities, oldValue), LabelNames(CyritorViewModel.Prirorities, newValue));
                     break;
                 case "issuetype":
-                case "type":
-                case "typeid":
                     SetContent(history, "LogTypeChanged", LabelNames(CyritorViewModel.Types, oldValue), LabelNames(CyritorViewModel.Types, newValue));
                     break;
                 case "duedate":
                     SetContent(history, "LogDueDateChanged", FormatDate(oldValue), FormatDate(newValue));
                     break;
                 case "startingdate":
-                case "startdate":
                     SetContent(history, "LogStartDateChanged", FormatDate(oldValue), FormatDate(newValue));
                     break;
                 case "assignedcollaboratorids":
-                case "assignedcollaborators":
                     SetContent(history, "LogAssigneesChanged", UserNames(oldValue), UserNames(newValue));
                     break;
                 case "reviewerid":
-                case "reviewer":
                     SetContent(history, "LogReviewerChanged", UserNames(oldValue), UserNames(newValue));
                     break;
                 case "disciplines":
-                case "disciplineids":
-                case "disciplinemetadataids":
                     SetContent(history, "LogDisciplinesChanged", LabelNames(m_page.DisciplineDtos, oldValue), LabelNames(m_page.DisciplineDtos, newValue));
                     break;
                 case "buildings":
-                case "buildingids":
-                case "buildingmetadataids":
                     SetContent(history, "LogBuildingsChanged", LabelNames(m_page.BuildingDtos, oldValue), LabelNames(m_page.BuildingDtos, newValue));
                     break;
                 case "floors":
-                case "floorids":
-                case "floormetadataids":
                     SetContent(history, "LogFloorsChanged", LabelNames(m_page.FloorDtos, oldValue), LabelNames(m_page.FloorDtos, newValue));
                     break;
                 case "tags":
-                case "tagids":
                     SetContent(history, "LogTagsChanged", LabelNames(m_page.Tags, oldValue), LabelNames(m_page.Tags, newValue));
                     break;
                 case "workphase":
-                case "workphaseid":
                     SetContent(history, "LogWorkPhaseChanged", LabelNames(m_page.WorkPhases, oldValue), LabelNames(m_page.WorkPhases, newValue));
                     break;
                 case "visibility":
@@ -132,7 +113,6 @@ namespace Cyritor.Helper
                     SetContent(history, "LogRolesChanged", null, null);
                     break;
                 case "components":
-                case "componentids":
                     SetContent(history, "LogComponentsChanged", null, null);
                     break;
             }

@@ -389,7 +389,7 @@ namespace Cyritor.ViewModels
 				Issue = m_issue.Clone() as Issue;
 				Priority = Issue.Priority?.Name;
 				Type = Issue.Type?.Name;
-				Visibility = Issue.Visibility.ToString();
+				Visibility = CyritorViewModel.LanguageResource[Issue.Visibility.ToString()] as string;
 				CyritorViewModel.AppMain.SetComponentNames(Issue.Components);
 			}
 

@@ -2,6 +2,8 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using Cyritor.Models;
+using Cyritor.Views;
 
 namespace Cyritor.Host;
 
@@ -41,6 +43,19 @@ public class HostWindow : Window
         side.Children.Add(m_view);
         side.Children.Add(Heading("Imported files"));
         side.Children.Add(m_importedFiles);
+        // A property of an imported IFC file that matched none of the selected component's
+        // properties: the design tool asks the panel for a new property name.
+        var newProperty = new Button { Content = "New property for an unmatched IFC property", Margin = new Thickness(0, 8, 0, 0) };
+        newProperty.Click += (s, e) =>
+        {
+            var process = new ImportProcessResult { Error = ImportError.NotMatched, GlobalId = appMain.Selection.FirstOrDefault(), PropertyName = "FireRating" };
+            process.RevitPropertyNames.AddRange(new[] { "Comments", "Mark" });
+            if (new NewPropertyWnd(process) { Owner = this }.ShowDialog() == true)
+            {
+                m_view.Text += $"\nNew property: {process.NewPropertyName}";
+            }
+        };
+        side.Children.Add(newProperty);
 
         var content = new DockPanel();
         var sideScroll = new ScrollViewer { Content = side, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
