@@ -232,6 +232,7 @@ namespace Cyritor.ViewModels
 
 		private void Logout(object obj)
 		{
+			m_parent.AuthService.LogoutAsync();
 			m_parent.GotoLoginPage();
 		}
 

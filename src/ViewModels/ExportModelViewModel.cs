@@ -144,7 +144,7 @@ namespace Cyritor.ViewModels
                           {
                               Name = document.Name,
                               Version = document.VersionNumber,
-                              ExportedDate = ((DateTime?)document.CreationDate)?.ToLocalTime() ?? DateTime.Now
+                              ExportedDate = document.CreationDate.ToLocalTime()
                           };
             m_dispatcher.Invoke(() => ExportHistories.Insert(0, history));
         }

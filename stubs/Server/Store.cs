@@ -264,7 +264,7 @@ public class Store
             Name = project.Name,
             Description = project.Description,
             TrialExpired = project.TrialExpired,
-            UserPreviews = Collaborators.Where(c => c.ProjectId == project.Id).ToList()
+            UserPreviews = Collaborators.Where(c => c.ProjectId == project.Id && !c.IsDeleted).ToList()
         };
     }
 
