@@ -297,6 +297,7 @@ public class BaseApiService : IApiService
             }
             catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException)
             {
+                Log.Warning($"{endpoint} failed without a message: {ex.Message}");
             }
 
             response.Dispose();
