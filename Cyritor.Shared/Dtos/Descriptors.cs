@@ -1,12 +1,14 @@
 using System.Collections.Generic;
+using System.ComponentModel;
 using client_dtos.Dtos;
 
 namespace Cyritor.Shared.Descriptors;
 
 /// <summary>
 /// A label of the project: status, priority, type, tag, work phase, discipline, building or floor.
+/// Equal to another with the same values, so a new "All" label finds its place in a list.
 /// </summary>
-public class LabelDto
+public record LabelDto
 {
     public string Id { get; set; }
 
@@ -27,8 +29,12 @@ public class LabelDto
     public DefaultLabelKind? DefaultLabelKind { get; set; }
 }
 
-public class CollaboratorGroupDto
+public class CollaboratorGroupDto : INotifyPropertyChanged
 {
+    private bool m_isSelected;
+
+    public event PropertyChangedEventHandler PropertyChanged;
+
     public string Id { get; set; }
 
     public string Name { get; set; }
@@ -36,7 +42,15 @@ public class CollaboratorGroupDto
     /// <summary>
     /// Client side only: whether the group is checked in the issue editor.
     /// </summary>
-    public bool IsSelected { get; set; }
+    public bool IsSelected
+    {
+        get => m_isSelected;
+        set
+        {
+            m_isSelected = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSelected)));
+        }
+    }
 }
 
 public enum CameraType

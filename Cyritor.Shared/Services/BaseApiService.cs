@@ -7,14 +7,12 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Cyritor.Shared.Classes;
-using Cyritor.Shared.Descriptors;
 using Cyritor.Shared.DocumentVersion;
-using Cyritor.Shared.Filters;
 using Cyritor.Shared.Interfaces;
 using Cyritor.Shared.Interfaces.Services;
-using Cyritor.Shared.IssueLogEntryDtos;
 using Cyritor.Shared.PersistDto;
 using Cyritor.Shared.Sync;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -41,15 +39,10 @@ public class BaseApiService : IApiService
         [typeof(CommentDto)] = "comment",
         [typeof(PersistCommentDto)] = "comment",
         [typeof(ViewpointDto)] = "viewpoint",
-        [typeof(LabelDto)] = "label",
-        [typeof(CollaboratorDto)] = "collaborator",
-        [typeof(ProjectDto)] = "project",
         [typeof(DocumentDto)] = "document",
         [typeof(DocumentVersionDto)] = "documentVersion",
         [typeof(ModelFilePreviewDto)] = "modelFile",
-        [typeof(QueryFilterDto)] = "query-filter",
         [typeof(PersistsQueryFilterDto)] = "query-filter",
-        [typeof(IssueLogEntryDto)] = "issueLog",
     };
 
     private readonly IClientConfiguration m_configuration;
@@ -119,6 +112,11 @@ public class BaseApiService : IApiService
 
     public Task<IReadOnlyList<T>> GetListByIdsAsync<T>(IEnumerable<string> ids)
     {
+        if (!ids.Any())
+        {
+            return Task.FromResult<IReadOnlyList<T>>(Array.Empty<T>());
+        }
+
         string idList = string.Join(",", ids.Select(id => $"'{id}'"));
         return GetListAsync<T>(s_endpoints[typeof(T)], $"$filter=id in ({idList})");
     }
@@ -308,7 +306,8 @@ public class BaseApiService : IApiService
     }
 
     /// <summary>
-    /// Escapes each query value, so a keyword may hold "+", "%" or "#".
+    /// Escapes each query value, so a keyword may hold "+", "%", "#" or "&amp;": an option starts
+    /// only where "&amp;" is followed by its name and "=".
     /// </summary>
     private static string EscapeQuery(string endpoint)
     {
@@ -318,7 +317,7 @@ public class BaseApiService : IApiService
             return endpoint;
         }
 
-        var options = endpoint.Substring(start + 1).Split('&').Select(option =>
+        var options = Regex.Split(endpoint.Substring(start + 1), @"&(?=\$?\w+=)").Select(option =>
         {
             int eq = option.IndexOf('=');
             return eq < 0 ? option : option.Substring(0, eq + 1) + Uri.EscapeDataString(option.Substring(eq + 1));

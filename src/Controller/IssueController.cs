@@ -319,7 +319,10 @@ public class IssueController
             string folder = Path.Combine(m_storageService.StorageFolder, "snapshots");
             Directory.CreateDirectory(folder);
             snapshot = Path.Combine(folder, dto.Id + ".png");
-            File.WriteAllBytes(snapshot, dto.Snapshot);
+            if (!File.Exists(snapshot))
+            {
+                File.WriteAllBytes(snapshot, dto.Snapshot);
+            }
         }
 
         return new Viewpoint

@@ -220,9 +220,8 @@ namespace Cyritor.ViewModels
 
 		private void OnProjectUpdated(object sender, UpdateProjectEventArgs e)
 		{
-			// The project is replaced without a change notification, so bindings to Project keep
-			// showing the old value.
 			this.Project = e.Project;
+			OnPropertyChanged(nameof(Project));
 		}
 
 		private void GotoProjectPage(object obj)

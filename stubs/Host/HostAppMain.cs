@@ -277,18 +277,15 @@ public class HostAppMain : IAppMain
         var folder = exportModel.ExportFolder;
         Directory.CreateDirectory(folder);
 
-        var projectDocuments = m_model.Documents.Where(d => d.IsProject).Select(d => d.Name).ToHashSet();
         foreach (var doc in exportModel.ExportDocDatas.Where(d => d.IsProject))
         {
-            HostFiles.WriteIfc(Path.Combine(folder, doc.FileName + ".ifc"), m_model.ProjectName, setup.Name,
-                               m_model.Components.Where(c => projectDocuments.Contains(c.Document)));
+            HostFiles.WriteFile(Path.Combine(folder, doc.FileName + ".ifc"));
         }
         if (setup.ExportLinkedFiles)
         {
             foreach (var linked in m_model.Documents.Where(d => !d.IsProject))
             {
-                HostFiles.WriteIfc(Path.Combine(folder, linked.Name + ".ifc"), m_model.ProjectName, setup.Name,
-                                   m_model.Components.Where(c => c.Document == linked.Name));
+                HostFiles.WriteFile(Path.Combine(folder, linked.Name + ".ifc"));
             }
         }
     }
@@ -303,11 +300,8 @@ public class HostAppMain : IAppMain
             case ExportFormat.PNG:
                 HostFiles.WritePng(path, 400, 300);
                 break;
-            case ExportFormat.DXF:
-                HostFiles.WriteDxf(path, m_model.ProjectName);
-                break;
             default:
-                HostFiles.WriteDwg(path);
+                HostFiles.WriteFile(path);
                 break;
         }
         return path;

@@ -41,11 +41,6 @@ public class HostComponent
 
     public string Name { get; set; } = string.Empty;
 
-    /// <summary>
-    /// Name of the document the component belongs to.
-    /// </summary>
-    public string Document { get; set; } = string.Empty;
-
     public override string ToString()
     {
         return $"{Name} ({IfcGuid})";

@@ -24,7 +24,7 @@ public static class Program
 
         var vm = new CyritorViewModel(appMain);
         var window = new HostWindow(appMain, new CyritorWindow(vm));
-        vm.GotoLoginPage();
+        app.Startup += (s, e) => vm.GotoLoginPage();
         window.Closed += (s, e) => vm.Dispose();
         app.Run(window);
     }

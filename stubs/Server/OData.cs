@@ -27,19 +27,11 @@ public static class OData
         string orderBy = Option("orderby");
         if (orderBy.Length > 0)
         {
-            IOrderedEnumerable<(T Item, JsonNode Node)> ordered = null;
-            foreach (string clause in orderBy.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-            {
-                string[] words = clause.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                bool desc = words.Length > 1 && words[1].Equals("desc", StringComparison.OrdinalIgnoreCase);
-                Func<(T Item, JsonNode Node), object> key = r => ToValue(Resolve(new Scope(r.Node, null, null, null), words[0]));
-                var comparer = Comparer<object>.Create(CompareKeys);
-                ordered = ordered == null
-                    ? (desc ? rows.OrderByDescending(key, comparer) : rows.OrderBy(key, comparer))
-                    : (desc ? ordered.ThenByDescending(key, comparer) : ordered.ThenBy(key, comparer));
-            }
-
-            rows = ordered.ToList();
+            string[] words = orderBy.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            bool desc = words.Length > 1 && words[1].Equals("desc", StringComparison.OrdinalIgnoreCase);
+            Func<(T Item, JsonNode Node), object> key = r => ToValue(Resolve(new Scope(r.Node, null, null, null), words[0]));
+            var comparer = Comparer<object>.Create(CompareKeys);
+            rows = (desc ? rows.OrderByDescending(key, comparer) : rows.OrderBy(key, comparer)).ToList();
         }
 
         IEnumerable<(T Item, JsonNode Node)> page = rows;
@@ -154,7 +146,7 @@ public static class OData
     private record Token(Kind Kind, string Text, object Value);
 
     /// <summary>
-    /// Recursive descent over: or, and, comparisons (eq ne gt ge lt le, in (...)), brackets,
+    /// Recursive descent over: or, and, comparisons (eq ge le, in (...)), brackets,
     /// contains(a, b), tolower(a), path/any(v: ...), literals and property paths.
     /// </summary>
     private class Parser
@@ -308,19 +300,19 @@ public static class OData
             string op = Peek.Kind == Kind.Name ? Peek.Text.ToLowerInvariant() : null;
             switch (op)
             {
-                case "eq" or "ne" or "gt" or "ge" or "lt" or "le":
+                case "eq" or "ge" or "le":
                     m_pos++;
                     var right = Value();
                     return s =>
                     {
                         object a = left(s), b = right(s);
-                        if (op is "eq" or "ne")
+                        if (op == "eq")
                         {
-                            return Equal(a, b) == (op == "eq");
+                            return Equal(a, b);
                         }
 
                         int? order = a == null || b == null ? null : Order(a, b);
-                        return order.HasValue && op switch { "gt" => order > 0, "ge" => order >= 0, "lt" => order < 0, _ => order <= 0 };
+                        return order.HasValue && (op == "ge" ? order >= 0 : order <= 0);
                     };
                 case "in":
                     m_pos++;
@@ -367,8 +359,6 @@ public static class OData
                     return _ => true;
                 case "false":
                     return _ => false;
-                case "null":
-                    return _ => null;
             }
 
             if (Peek.Kind != Kind.Open)

@@ -1,7 +1,6 @@
 // The service's stand-in (stubs/Server): the collaboration service the panel talks to, in memory
 // and seeded from seed.json. Not the real service. The calls are those of README.md.
 // Start: dotnet run --project stubs/Server -- --urls http://127.0.0.1:5080
-using System.IO.Compression;
 using System.Text.Json.Serialization;
 using Cyritor.Server;
 using Cyritor.Shared;
@@ -231,7 +230,7 @@ api.MapGet("model", (HttpContext c) =>
     {
         var who = S.Auth(c);
         return Results.Ok(Q(c, S.Models.Where(m => m.ProjectId == who.ProjectId)
-            .Select(m => new RevisionDto { Id = m.Id, ChangedFile = m.Files.MaxBy(f => f.Version) })));
+            .SelectMany(m => m.Files.Select(f => new RevisionDto { Id = m.Id, ChangedFile = f }))));
     }
 });
 api.MapGet("modelFile", (HttpContext c) =>
@@ -302,23 +301,8 @@ api.MapPost("documentVersion/download", (HttpContext c, [FromBody] string[] ids)
     lock (S)
     {
         var who = S.Auth(c);
-        var files = ids.Select(id => S.File(who, S.Version(who, id).FileId)).ToList();
-        if (files.Count == 1)
-        {
-            return Results.File(files[0].Data, "application/octet-stream", files[0].Name);
-        }
-
-        using var zip = new MemoryStream();
-        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-        {
-            foreach (var file in files)
-            {
-                using var entry = archive.CreateEntry(file.Name).Open();
-                entry.Write(file.Data);
-            }
-        }
-
-        return Results.File(zip.ToArray(), "application/zip", "documents.zip");
+        var file = S.File(who, S.Version(who, ids[0]).FileId);
+        return Results.File(file.Data, "application/octet-stream", file.Name);
     }
 });
 

@@ -273,7 +273,8 @@ public class Store
     #region Issues
 
     /// <summary>
-    /// The issue fields a change may set, as the wire names them; each change is logged.
+    /// The issue fields a change may set, as the wire names them; each change is logged, an empty
+    /// and a missing value counting alike.
     /// </summary>
     private static readonly string[] s_issueFields =
     {
@@ -338,7 +339,7 @@ public class Store
         var changed = MoveToParent(who, dto, old.ParentId);
         var before = JsonSerializer.SerializeToNode(old, Json.Options);
         var after = JsonSerializer.SerializeToNode(dto, Json.Options);
-        foreach (string field in s_issueFields.Where(f => !JsonNode.DeepEquals(before[f], after[f])))
+        foreach (string field in s_issueFields.Where(f => (Raw(before[f]) ?? "") != (Raw(after[f]) ?? "")))
         {
             if (field == "linkedDocumentVersionIds")
             {

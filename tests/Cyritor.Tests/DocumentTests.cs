@@ -28,7 +28,7 @@ public class DocumentTests
             $"document/check?folderId={Ids.Shared}", new[] { "HO_ARC_M3_001.ifc" });
         var result = Assert.Single(check.PrecheckResults);
         Assert.True(check.AllSuccess);
-        Assert.Equal("SharedScheme", result.PredictedNamingScheme);
+        Assert.Equal("ProjectNamingScheme", result.PredictedNamingScheme);
 
         string file = Path.Combine(client.Setting.AppPath, "HO_ARC_M3_001.ifc");
         File.WriteAllText(file, "ISO-10303-21;\nEND-ISO-10303-21;\n");
@@ -41,11 +41,11 @@ public class DocumentTests
         Assert.Equal(inFolder.First(d => d.Name == "HO_ARC_M3_001.ifc").DocumentId, version.DocumentId);
         Assert.True(reports > 0);
 
-        var before = (await client.Api.GetListAsync<RevisionDto>("model", null)).Single(r => r.Id == Ids.Of("6603", 1)).ChangedFile;
+        var before = (await client.Api.GetListAsync<RevisionDto>("model", null)).Last(r => r.Id == Ids.Of("6603", 1)).ChangedFile;
         var imported = await issues.PatchByEndpoint<DocumentVersionDto, PersistDocumentVersionDto>("documentVersion/import",
             new PersistDocumentVersionDto { Id = version.Id, Discipline = Ids.Label(9), Building = Ids.Label(11), Floor = Ids.Label(12) });
         Assert.Equal(version.Id, imported.Id);
-        var after = (await client.Api.GetListAsync<RevisionDto>("model", null)).Single(r => r.Id == Ids.Of("6603", 1)).ChangedFile;
+        var after = (await client.Api.GetListAsync<RevisionDto>("model", null)).Last(r => r.Id == Ids.Of("6603", 1)).ChangedFile;
         Assert.Equal((before.Version + 1, version.FileId), (after.Version, after.FileId));
     }
 

@@ -62,6 +62,18 @@ public class IssueTests
     }
 
     /// <summary>
+    /// Job 5: a keyword that holds "&amp;" reaches the service whole.
+    /// </summary>
+    [Fact]
+    public async Task KeywordWithAmpersandFindsItsIssue()
+    {
+        var client = await Client.OpenAsync("alice@example.com", Ids.Harbour);
+        var created = await client.Issues.CreateIssueAsync(Client.NewIssue("Stair & landing rail"));
+        var found = await client.Issues.GetIssuesByODataAsync(ODataHelper.GetEndpointForIssue(null, "stair & landing", 10, 0));
+        Assert.Equal(created.IssueId, Assert.Single(found).IssueId);
+    }
+
+    /// <summary>
     /// Job 6: the filter is saved by PostAsync then changed by PatchAsync, and found again the way
     /// IssueListViewModel looks for it.
     /// </summary>
@@ -102,12 +114,20 @@ public class IssueTests
         Assert.Contains(comments, c => c.Text == "Water comes in at the hatch." && c.AuthorId == Ids.Collaborator(2));
         var viewpoint = Assert.Single(await issues.GetViewpontsAsync(issue.ViewpointIds.ToArray()));
         Assert.Equal(Client.Png, File.ReadAllBytes(viewpoint.SnapShot));
+        using (File.Open(viewpoint.SnapShot, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            // As a view's Image holds it: reading the issue again leaves the file alone.
+            Assert.Single(await issues.GetViewpontsAsync(issue.ViewpointIds.ToArray()));
+        }
+
         var log = await issues.GetIssueLogDtoAsync(issue.IssueLogId);
         Assert.Equal(IssueLogEntryType.Created, log[0].EntryType);
         Assert.Contains(log, e => e.PropertyName == "issueStatus" && e.OldValue == Ids.ToDo && e.NewValue == Ids.InProgress);
         var document = Assert.Single(await issues.GetDtoListAsync<DocumentVersionDto>(issue.LinkedDocumentVersionIds.ToArray()));
         Assert.Equal(("HO_ARC_M3_001.ifc", 2), (document.Name, document.VersionNumber));
-        Assert.Equal("Seal the roof hatch", Assert.Single(await issues.GetIssuesAsync(issue.ChildrenIds.ToArray())).Title);
+        var child = Assert.Single(await issues.GetIssuesAsync(issue.ChildrenIds.ToArray()));
+        Assert.Equal("Seal the roof hatch", child.Title);
+        Assert.Empty(await issues.GetViewpontsAsync(child.ViewpointIds.ToArray()));
 
         var comment = await client.Api.PostAsync<PersistCommentDto, CommentDto>(new PersistCommentDto
         {
@@ -152,6 +172,7 @@ public class IssueTests
         created.ViewpointIds.Add(viewpoint.ViewpointId);
 
         created.Title = "Cracked window frame in the hall";
+        created.ReviewerId = "";
         var updated = await issues.UpdateIssueAsync(created);
         Assert.Equal(created.Title, updated.Title);
         Assert.Equal(new[] { viewpoint.ViewpointId }, updated.ViewpointIds);

@@ -54,7 +54,8 @@ public class ProjectTests
     }
 
     /// <summary>
-    /// Job 3: the container's folder tree and its models, each with its newest file.
+    /// Job 3 and 4: the container's folder tree and its models, each file of a model, so an older
+    /// version can be chosen.
     /// </summary>
     [Fact]
     public async Task ContainerListsFoldersAndModels()
@@ -65,9 +66,8 @@ public class ProjectTests
         Assert.Equal("Plans", Assert.Single(folders[0].ChildFolders).Name);
 
         var models = (await client.Api.GetListAsync<RevisionDto>("model", null)).Select(r => r.ChangedFile).ToList();
-        Assert.Equal(new[] { "HO_ARC_M3_001", "HO_STR_M3_001" }, models.Select(m => m.Name));
-        Assert.True(models[0].Version >= 2);
-        Assert.True(models[1].IsSameKind(Ids.Label(10), Ids.Label(11), Ids.Label(13)));
+        Assert.Equal(new[] { 1, 2 }, models.Where(m => m.Name == "HO_ARC_M3_001").Select(m => m.Version).Take(2));
+        Assert.True(models.Single(m => m.Name == "HO_STR_M3_001").IsSameKind(Ids.Label(10), Ids.Label(11), Ids.Label(13)));
     }
 
     /// <summary>
