@@ -85,9 +85,9 @@ internal class ProgressableStreamContent : HttpContent
 
     protected override bool TryComputeLength(out long length)
     {
-        // Always returns true; with no inner length this claims a length of 0.
+        // With no inner length the length is unknown, and the body is sent without one.
         length = m_content.Headers.ContentLength.GetValueOrDefault();
-        return true;
+        return m_content.Headers.ContentLength.HasValue;
     }
 
     protected override void Dispose(bool disposing)

@@ -103,15 +103,15 @@ namespace Cyritor.Helper
 
                 if (filterDto.BuildingMetaDataIds != null && filterDto.BuildingMetaDataIds.Any())
                 {
-                    filters.Add($"buildings/any(buildings: buildings eq '{filterDto.BuildingMetaDataIds.First()}')");
+                    filters.Add($"buildings/any(buildings: {string.Join(" or ", filterDto.BuildingMetaDataIds.Select(b => $"buildings eq '{b}'"))})");
                 }
                 if (filterDto.FloorMetaDataIds != null && filterDto.FloorMetaDataIds.Any())
                 {
-                    filters.Add($"floors/any(floors: floors eq '{filterDto.FloorMetaDataIds.First()}')");
+                    filters.Add($"floors/any(floors: {string.Join(" or ", filterDto.FloorMetaDataIds.Select(f => $"floors eq '{f}'"))})");
                 }
                 if (filterDto.DisciplineMetaDataIds != null && filterDto.DisciplineMetaDataIds.Any())
                 {
-                    filters.Add($"disciplines/any(disciplines: disciplines eq '{filterDto.DisciplineMetaDataIds.First()}')");
+                    filters.Add($"disciplines/any(disciplines: {string.Join(" or ", filterDto.DisciplineMetaDataIds.Select(d => $"disciplines eq '{d}'"))})");
                 }
 
                 if (!string.IsNullOrEmpty(filterDto.WorkPhaseId))
@@ -119,12 +119,12 @@ namespace Cyritor.Helper
 
                 if (filterDto.TagIds != null && filterDto.TagIds.Any())
                 {
-                    filters.Add($"tags/any(tags: tags eq '{filterDto.TagIds.First()}')");
+                    filters.Add($"tags/any(tags: {string.Join(" or ", filterDto.TagIds.Select(t => $"tags eq '{t}'"))})");
                 }
 
                 if (filterDto.AssignedCollaboratorIds != null && filterDto.AssignedCollaboratorIds.Any())
                 {
-                    filters.Add($"AssignedCollaboratorIds/any(AssignedCollaboratorIds: AssignedCollaboratorIds eq '{filterDto.AssignedCollaboratorIds.First()}')");
+                    filters.Add($"AssignedCollaboratorIds/any(AssignedCollaboratorIds: {string.Join(" or ", filterDto.AssignedCollaboratorIds.Select(a => $"AssignedCollaboratorIds eq '{a}'"))})");
                 }
                 if (!string.IsNullOrEmpty(filterDto.ReviewerId))
                     filters.Add($"reviewerId eq '{filterDto.ReviewerId}'");

@@ -147,7 +147,7 @@ namespace Cyritor.Services
 
         /// <summary>
         /// Returns at once and does the work on a background task, so the sender never waits on it.
-        /// Exceptions inside that task are not seen by the caller.
+        /// An entry whose handling fails is logged, and the entries after it are still handled.
         /// </summary>
         private System.Threading.Tasks.Task HandleProjectChangedSummaryAsync(ProjectSyncLogSummaryDto arg)
         {
@@ -168,88 +168,95 @@ namespace Cyritor.Services
                 // the summary.
                 foreach (var summary in arg.DataSummaryEntries)
                 {
-                    switch (summary.DataType)
+                    try
                     {
-                        case DataType.Issue:
-                            if (summary.AddedIds.Any())
-                            {
-                                await UpdateIssueAsync(summary.AddedIds, OperationType.Create)
-                                    .ConfigureAwait(false); // added
-                            }
+                        switch (summary.DataType)
+                        {
+                            case DataType.Issue:
+                                if (summary.AddedIds.Any())
+                                {
+                                    await UpdateIssueAsync(summary.AddedIds, OperationType.Create)
+                                        .ConfigureAwait(false); // added
+                                }
 
-                            if (summary.UpdatedIds.Any())
-                            {
-                                await UpdateIssueAsync(summary.UpdatedIds, OperationType.Update)
-                                    .ConfigureAwait(false); // updated
-                            }
+                                if (summary.UpdatedIds.Any())
+                                {
+                                    await UpdateIssueAsync(summary.UpdatedIds, OperationType.Update)
+                                        .ConfigureAwait(false); // updated
+                                }
 
-                            if (summary.DeletedIds.Any())
-                            {
-                                await UpdateIssueAsync(summary.DeletedIds, OperationType.Delete)
-                                    .ConfigureAwait(false); // deleted
-                            }
+                                if (summary.DeletedIds.Any())
+                                {
+                                    await UpdateIssueAsync(summary.DeletedIds, OperationType.Delete)
+                                        .ConfigureAwait(false); // deleted
+                                }
 
-                            break;
-                        case DataType.ModelFile:
-                            if (summary.AddedIds.Any())
-                            {
-                                var models = await IssueController.GetModelFilePreviewAsync(summary.AddedIds.ToArray())
-                                    .ConfigureAwait(false);
-                                await UpdateModelAsync(models).ConfigureAwait(false);
-                            }
+                                break;
+                            case DataType.ModelFile:
+                                if (summary.AddedIds.Any())
+                                {
+                                    var models = await IssueController.GetModelFilePreviewAsync(summary.AddedIds.ToArray())
+                                        .ConfigureAwait(false);
+                                    await UpdateModelAsync(models).ConfigureAwait(false);
+                                }
 
-                            break;
-                        // Any tag change reloads every tag in the project instead of using the
-                        // ids.
-                        case DataType.Tag:
-                            var labels = await IssueController.GetTagsInProjectAsync().ConfigureAwait(false);
-                            await UpdateTagsInProjectAsync(labels);
-                            break;
-                        case DataType.Document:
-                            if (summary.AddedIds.Any())
-                            {
-                                var documents = await IssueController.GetDtoListAsync<DocumentVersionDto>(
-                                        summary.AddedIds.ToArray())
-                                    .ConfigureAwait(false);
-
-                                await UpdateDocumentVersionAsync(documents).ConfigureAwait(false);
-                            }
-
-                            break;
-                        case DataType.Folder:
-                            if (summary.AddedIds.Any())
-                            {
-                                await UpdateFolderAsync().ConfigureAwait(false);
-                            }
-
-                            break;
-                        case DataType.Process:
-                            if (summary.UpdatedIds.Any())
-                            {
-                                await UpdateProcessAsync(summary.UpdatedIds).ConfigureAwait(false);
-                            }
-                            break;
-                        // A new comment is reported as an update of its issue. One issue id
-                        // appears once for each comment added.
-                        case DataType.Comment:
-                            if (summary.AddedIds.Any())
-                            {
-                                var issueIds = (await IssueController.GetDtoListAsync<CommentDto>(
+                                break;
+                            // Any tag change reloads every tag in the project instead of using the
+                            // ids.
+                            case DataType.Tag:
+                                var labels = await IssueController.GetTagsInProjectAsync().ConfigureAwait(false);
+                                await UpdateTagsInProjectAsync(labels);
+                                break;
+                            case DataType.Document:
+                                if (summary.AddedIds.Any())
+                                {
+                                    var documents = await IssueController.GetDtoListAsync<DocumentVersionDto>(
                                             summary.AddedIds.ToArray())
-                                        .ConfigureAwait(false))
-                                    .Select(c => c.IssueId).ToList();
+                                        .ConfigureAwait(false);
 
-                                await UpdateIssueAsync(issueIds, OperationType.Update).ConfigureAwait(false);
-                            }
-                            break;
-                        case DataType.Project:
-                            await UpdateProjectAsync().ConfigureAwait(false);
-                            break;
-                        // Viewpoint and Marker notices are accepted but raise no event.
-                        case DataType.Viewpoint:
-                            break;
-                        case DataType.Marker:
-                            break;
+                                    await UpdateDocumentVersionAsync(documents).ConfigureAwait(false);
+                                }
+
+                                break;
+                            case DataType.Folder:
+                                if (summary.AddedIds.Any())
+                                {
+                                    await UpdateFolderAsync().ConfigureAwait(false);
+                                }
+
+                                break;
+                            case DataType.Process:
+                                if (summary.UpdatedIds.Any())
+                                {
+                                    await UpdateProcessAsync(summary.UpdatedIds).ConfigureAwait(false);
+                                }
+                                break;
+                            // A new comment is reported as an update of its issue. One issue id
+                            // appears once for each comment added.
+                            case DataType.Comment:
+                                if (summary.AddedIds.Any())
+                                {
+                                    var issueIds = (await IssueController.GetDtoListAsync<CommentDto>(
+                                                summary.AddedIds.ToArray())
+                                            .ConfigureAwait(false))
+                                        .Select(c => c.IssueId).ToList();
+
+                                    await UpdateIssueAsync(issueIds, OperationType.Update).ConfigureAwait(false);
+                                }
+                                break;
+                            case DataType.Project:
+                                await UpdateProjectAsync().ConfigureAwait(false);
+                                break;
+                            // Viewpoint and Marker notices are accepted but raise no event.
+                            case DataType.Viewpoint:
+                                break;
+                            case DataType.Marker:
+                                break;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex.Message);
                     }
                 }
             });

@@ -155,6 +155,16 @@ namespace Cyritor.ViewModels
 			GetFolderDatasAsync();
 		}
 
+		/// <summary>
+		/// Releases the sync handlers once the page is replaced, as a new project opens its own.
+		/// </summary>
+		public void Dispose()
+		{
+			SyncService.ModelUpdated -= OnModelUpdated;
+			SyncService.FolderUpdated -= OnFolderUpdated;
+			SyncService.ProjectUpdated -= OnProjectUpdated;
+		}
+
 		public void OpenIssuePage(object obj)
 		{
 			m_issuePage ??= new Views.IssuePage(m_parent);
@@ -171,13 +181,16 @@ namespace Cyritor.ViewModels
 			try
 			{
 				// ConfigureAwait(false) means the list is filled off the UI thread, and no change
-				// notification is raised for FolderDatas.
+				// notification is raised for FolderDatas. Each reload fills its own list and then
+				// hands it on, so overlapping reloads do not add into the same list.
 				var allFolders = await SyncService.IssueController.GetDtoByEndpointAsync<IReadOnlyList<FolderDto>>($"folder?includeDescendants=true&$filter=isTopLevel eq true").ConfigureAwait(false);
+				var folderDatas = new List<FolderData>();
 				foreach (var folder in allFolders)
 				{
 					var folderData = GenerateFolderDatas(folder);
-					FolderDatas.Add(folderData);
+					folderDatas.Add(folderData);
 				}
+				FolderDatas = folderDatas;
 			}
 			catch (Exception ex)
 			{
@@ -283,16 +296,16 @@ namespace Cyritor.ViewModels
 
 		private async void LoadModelFiles()
 		{
-			// A failure in this request is not caught, because the try block below does not cover
-			// it. The model page opens in both branches; only a non-empty result replaces Models.
-			var models = (await SyncService.IssueController.m_apiService.GetListAsync<RevisionDto>("model", null)).Select(x => x.ChangedFile).ToList();
-			if (models.Count == 0)
-			{
-				OpenModelPage(null);
-				return;
-			}
 			try
 			{
+				// A failed request is logged. The model page opens in both branches; only a non-empty
+				// result replaces Models.
+				var models = (await SyncService.IssueController.m_apiService.GetListAsync<RevisionDto>("model", null)).Select(x => x.ChangedFile).ToList();
+				if (models.Count == 0)
+				{
+					OpenModelPage(null);
+					return;
+				}
 				Models = models.ToList();
 				OpenModelPage(null);
 			}

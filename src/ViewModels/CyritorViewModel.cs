@@ -81,6 +81,8 @@ namespace Cyritor.ViewModels {
     public Page Scene {
       get => m_scene;
       set {
+        // A container page is not shown again once replaced, so its handlers are released.
+        (m_scene?.DataContext as ContainerPageViewModel)?.Dispose();
         m_scene = value;
         OnPropertyChanged("Scene");
       }
@@ -154,13 +156,16 @@ namespace Cyritor.ViewModels {
 
     /// <summary>
     /// Issue descriptors load in the background without being awaited; the container page opens
-    /// only when discipline, building and floor labels all arrived non-null.
+    /// only when discipline, building and floor labels all arrived non-null. A failed load is
+    /// logged and the project page stays.
     /// </summary>
     public async void GotoContainerPage(ProjectDto project) {
       GetIssueDescriptorsAsync();
       await GetMetaDataAsync(project)
                 .ContinueWith(r => {
-                  if (r.Result) {
+                  if (r.IsFaulted) {
+                    Log.Error(r.Exception.ToString());
+                  } else if (r.Result) {
                     Scene = new ContainerPage(this, project);
                   }
                 }, TaskScheduler.FromCurrentSynchronizationContext())
@@ -246,32 +251,39 @@ namespace Cyritor.ViewModels {
     }
 
     /// <summary>
-    /// The color maps are cleared first so labels from the previous project do not remain;
-    /// duplicate or empty names keep only the first entry.
+    /// Each load fills color maps of its own and then replaces the shared ones, so labels from
+    /// the previous project do not remain and two loads do not fill the same map; duplicate or
+    /// empty names keep only the first entry. A failed load is logged.
     /// </summary>
     private async void GetIssueDescriptorsAsync() {
-      StatusColorMap.Clear();
-      TypeColorMap.Clear();
-      Prirorities = await m_syncService.IssueController
-                             .GetLabelsDtoAsync(DtosLabelType.Priority)
-                             .ConfigureAwait(false);
-      Statues = await m_syncService.IssueController
-                          .GetLabelsDtoAsync(DtosLabelType.Status)
-                          .ConfigureAwait(false);
-      foreach (var item in Statues) {
-        if (!string.IsNullOrEmpty(item.Name)
-          && StatusColorMap.ContainsKey(item.Name) == false) {
-          StatusColorMap.Add(item.Name, GetColorFromVisoColor(item.Color));
+      var statusColorMap = new Dictionary<string, Color>();
+      var typeColorMap = new Dictionary<string, Color>();
+      try {
+        Prirorities = await m_syncService.IssueController
+                               .GetLabelsDtoAsync(DtosLabelType.Priority)
+                               .ConfigureAwait(false);
+        Statues = await m_syncService.IssueController
+                            .GetLabelsDtoAsync(DtosLabelType.Status)
+                            .ConfigureAwait(false);
+        foreach (var item in Statues) {
+          if (!string.IsNullOrEmpty(item.Name)
+            && statusColorMap.ContainsKey(item.Name) == false) {
+            statusColorMap.Add(item.Name, GetColorFromVisoColor(item.Color));
+          }
         }
-      }
-      Types = await m_syncService.IssueController
-                          .GetLabelsDtoAsync(DtosLabelType.Type)
-                          .ConfigureAwait(false);
-      foreach (var item in Types) {
-        if (!string.IsNullOrEmpty(item.Name)
-          && TypeColorMap.ContainsKey(item.Name) == false) {
-          TypeColorMap.Add(item.Name, GetColorFromVisoColor(item.Color));
+        StatusColorMap = statusColorMap;
+        Types = await m_syncService.IssueController
+                            .GetLabelsDtoAsync(DtosLabelType.Type)
+                            .ConfigureAwait(false);
+        foreach (var item in Types) {
+          if (!string.IsNullOrEmpty(item.Name)
+            && typeColorMap.ContainsKey(item.Name) == false) {
+            typeColorMap.Add(item.Name, GetColorFromVisoColor(item.Color));
+          }
         }
+        TypeColorMap = typeColorMap;
+      } catch (Exception ex) {
+        Log.Error(ex.Message);
       }
     }
 
@@ -307,9 +319,9 @@ namespace Cyritor.ViewModels {
     }
 
     private void ReadRegistry() {
-      var rootKey = Registry.CurrentUser.OpenSubKey(CYRITOR);
+      using var rootKey = Registry.CurrentUser.OpenSubKey(CYRITOR);
       if (rootKey != null) {
-        var appKey = rootKey.OpenSubKey(REVIT, true);
+        using var appKey = rootKey.OpenSubKey(REVIT, true);
         if (appKey != null) {
           EnableUserDefined = Convert.ToBoolean(appKey.GetValue(ENABLEUSERDEFINED, false));
 
@@ -351,10 +363,12 @@ namespace Cyritor.ViewModels {
           var subTexts = line.Split(new char[] { '\t' }, StringSplitOptions.RemoveEmptyEntries);
           switch (GetLineKind(subTexts)) {
             case LineKind.Start:
-              temp = CreatePropertySet(subTexts);
+              // A start line short of its four fields opens no set, so its lines are skipped.
+              temp = subTexts.Length > 3 ? CreatePropertySet(subTexts) : null;
               break;
             case LineKind.Content:
-              if (temp != null) {
+              // A content line short of its two fields is skipped.
+              if (temp != null && subTexts.Length > 1) {
                 SetPropertySetContent(temp, subTexts);
               }
               break;

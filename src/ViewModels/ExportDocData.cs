@@ -160,10 +160,10 @@ namespace Cyritor.ViewModels
 			// A linked model is looked up under its original name, and a project under the name
 			// the user typed, because only the project export is written under that edited name.
 			string fileName = IsProject ? this.FileName : m_linkedName;
-			// Takes the first top-level file with an IFC extension whose full path contains the
-			// name. For example, with the name "A", the file "AB.ifc" also matches.
+			// Takes the first top-level file with an IFC extension whose name without extension is
+			// the name. For example, with the name "A", the file "AB.ifc" does not match.
 			string file = Directory.GetFiles(folder, "*.*", SearchOption.TopDirectoryOnly)
-			                       .Where(s => s.ToLower().EndsWith(".ifc") || s.ToLower().EndsWith(".ifcxml") || s.ToLower().EndsWith(".ifczip")).Where(path => path.Contains(fileName))
+			                       .Where(s => s.ToLower().EndsWith(".ifc") || s.ToLower().EndsWith(".ifcxml") || s.ToLower().EndsWith(".ifczip")).Where(path => Path.GetFileNameWithoutExtension(path) == fileName)
 			                       .FirstOrDefault();
 			// If no exported file is found, the method returns without uploading and without
 			// reporting anything.
@@ -222,7 +222,10 @@ namespace Cyritor.ViewModels
 
 				// Extensions are stripped and duplicates are removed, so names can be compared
 				// with FileName, which has no extension.
-				var result = (await m_controller.GetDtoByEndpointAsync<IEnumerable<DocumentVersionDto>>($"documentVersion?filter=folderId eq '{SelectedFolder.Id}'")).Select(d => Path.GetFileNameWithoutExtension(d.Name));
+				var folder = SelectedFolder;
+				var result = (await m_controller.GetDtoByEndpointAsync<IEnumerable<DocumentVersionDto>>($"documentVersion?filter=folderId eq '{folder.Id}'")).Select(d => Path.GetFileNameWithoutExtension(d.Name));
+				// An answer for a folder that is no longer selected is dropped.
+				if (folder != SelectedFolder) return;
 
 				var hashSet = result.ToHashSet();
 				FileNames = new ObservableCollection<string>(hashSet);

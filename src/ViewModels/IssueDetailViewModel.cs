@@ -362,10 +362,17 @@ public class IssueDetailViewModel :
             bool? result = dlg.ShowDialog();
             if (result == true)
             {
-                // The dialog comes first, so cancelling makes no network call. The returned stream
-                // is not disposed here.
-                Stream stream = await m_apiService.PostDocumentVersionStreamAsync(new[] { dto.Id });
-                await SaveDocument(stream, dlg.FileName);
+                try
+                {
+                    // The dialog comes first, so cancelling makes no network call. A failed download
+                    // or write is logged.
+                    using Stream stream = await m_apiService.PostDocumentVersionStreamAsync(new[] { dto.Id });
+                    await SaveDocument(stream, dlg.FileName);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(ex.Message);
+                }
             }
         }
     }
@@ -405,8 +412,8 @@ public class IssueDetailViewModel :
     }
 
     /// <summary>
-    /// This is subscribed in the constructor and never unsubscribed, so SyncService keeps this
-    /// instance alive. Only Update events that include this issue's id cause a reload.
+    /// This is subscribed in the constructor and released by Dispose. Only Update events that
+    /// include this issue's id cause a reload.
     /// </summary>
     private async void OnIssueUpdated(object? sender, UpdateIssueEventArgs e)
     {      
@@ -421,9 +428,23 @@ public class IssueDetailViewModel :
             return;
         }
                  
-        // This assumes the controller returns the requested issue as element zero. An empty result
-        // throws inside an async void handler.
-        var entries = await m_syncService.IssueController.GetIssuesAsync(new[] { Issue.IssueId }).ConfigureAwait(false);
+        // The controller returns the requested issue as element zero. A failed fetch is logged, and
+        // a fetch without the issue changes nothing.
+        IReadOnlyList<Issue> entries;
+        try
+        {
+            entries = await m_syncService.IssueController.GetIssuesAsync(new[] { Issue.IssueId }).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex.Message);
+            return;
+        }
+
+        if (!entries.Any())
+        {
+            return;
+        }
         Issue issue = entries[0];
 
         // Component names are set before Issue is replaced, so bindings that react to Issue
@@ -434,6 +455,11 @@ public class IssueDetailViewModel :
         // Passing false keeps the viewpoint the user has selected instead of jumping back to the
         // first one.
         RetrieveViewpointsAsync(false);
+    }
+
+    public void Dispose()
+    {
+        m_syncService.IssueUpdated -= OnIssueUpdated;
     }
 
     private void SetControlEnabled()

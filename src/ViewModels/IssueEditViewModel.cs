@@ -11,6 +11,7 @@ using System.Windows.Media;
 using Cyritor.Commands;
 using Cyritor.Models;
 using Cyritor.Shared;
+using Cyritor.Shared.Classes;
 using Cyritor.Shared.Descriptors;
 using Cyritor.Views;
 using DefaultLabelKind = client_dtos.Dtos.DefaultLabelKind;
@@ -771,7 +772,8 @@ namespace Cyritor.ViewModels
 
 		/// <summary>
 		/// Runs the input checks first, then saves asynchronously. The window closes on the UI
-		/// thread only after the whole save chain finishes, whatever its result.
+		/// thread only after the whole save chain finishes, whatever its result; a save that threw
+		/// shows the error message first.
 		/// </summary>
 		private void SaveIssue(object obj)
 		{
@@ -779,6 +781,11 @@ namespace Cyritor.ViewModels
 			{
 				SaveIssueAsync().ContinueWith(r =>
 				{
+					if (r.IsFaulted)
+					{
+						Log.Error(r.Exception.ToString());
+						ShowErrorMessage();
+					}
 					CyritorViewModel.AppMain.CloseIssueWindow();
 				}, TaskScheduler.FromCurrentSynchronizationContext()).ConfigureAwait(false);
 			}
@@ -812,7 +819,7 @@ namespace Cyritor.ViewModels
 					{
 						ShowErrorMessage();
 					}
-				}, TaskScheduler.FromCurrentSynchronizationContext()).ConfigureAwait(false);
+				}, TaskScheduler.FromCurrentSynchronizationContext()).Unwrap().ConfigureAwait(false);
 			}
 			else
 			{
@@ -830,7 +837,7 @@ namespace Cyritor.ViewModels
 					{
 						ShowErrorMessage();
 					}
-				}, TaskScheduler.FromCurrentSynchronizationContext()).ConfigureAwait(false);
+				}, TaskScheduler.FromCurrentSynchronizationContext()).Unwrap().ConfigureAwait(false);
 			}
 		}
 

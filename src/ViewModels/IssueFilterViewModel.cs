@@ -229,27 +229,27 @@ public class IssueFilterViewModel : BaseViewModel
         filter.Assigner = s_allUser;
         if (filterDto.AssignedCollaboratorIds != null && filterDto.AssignedCollaboratorIds.Any())
         {
-            // An id with no matching user makes the field null rather than the "All" user; the
-            // same holds for reviewer, creator and editor.
-            filter.Assigner = m_parent.Project.UserPreviews.FirstOrDefault(u => u.Id == filterDto.AssignedCollaboratorIds.First());
+            // An id with no matching user keeps the "All" user; the same holds for reviewer,
+            // creator and editor.
+            filter.Assigner = m_parent.Project.UserPreviews.FirstOrDefault(u => u.Id == filterDto.AssignedCollaboratorIds.First()) ?? s_allUser;
         }
 
         filter.Reviewer = s_allUser;
         if (!string.IsNullOrEmpty(filterDto.ReviewerId))
         {
-            filter.Reviewer = m_parent.Project.UserPreviews.FirstOrDefault(u => u.Id == filterDto.ReviewerId);
+            filter.Reviewer = m_parent.Project.UserPreviews.FirstOrDefault(u => u.Id == filterDto.ReviewerId) ?? s_allUser;
         }
 
         filter.Creator = s_allUser;
         if (!string.IsNullOrEmpty(filterDto.CreateAuthorId))
         {
-            filter.Creator = m_parent.Project.UserPreviews.FirstOrDefault(u => u.Id == filterDto.CreateAuthorId);
+            filter.Creator = m_parent.Project.UserPreviews.FirstOrDefault(u => u.Id == filterDto.CreateAuthorId) ?? s_allUser;
         }
 
         filter.Editor = s_allUser;
         if (!string.IsNullOrEmpty(filterDto.EditAuthorId))
         {
-            filter.Editor = m_parent.Project.UserPreviews.FirstOrDefault(u => u.Id == filterDto.EditAuthorId);
+            filter.Editor = m_parent.Project.UserPreviews.FirstOrDefault(u => u.Id == filterDto.EditAuthorId) ?? s_allUser;
         }
 
         return filter;

@@ -4,6 +4,7 @@ using Cyritor.Models;
 using Cyritor.Services;
 using Cyritor.Helper;
 using Cyritor.Shared;
+using Cyritor.Shared.Classes;
 using Cyritor.Shared.Filters;
 using System;
 using System.Collections.Generic;
@@ -218,8 +219,8 @@ public class IssueListViewModel : BaseViewModel
     }
     
     /// <summary>
-    /// async void, so callers cannot await it or catch its errors; the continuation runs on the UI
-    /// thread so IssueList and the scroll viewer can be touched.
+    /// async void, so callers cannot await it; the continuation runs on the UI thread so IssueList
+    /// and the scroll viewer can be touched.
     /// </summary>
     public async void GetIssuesAsync(ScrollPosition pos = ScrollPosition.Top)
     {
@@ -227,6 +228,13 @@ public class IssueListViewModel : BaseViewModel
             .ContinueWith(r =>
             {
                 m_isLoading = false;
+                // A failed request is logged and the current list stays shown.
+                if (r.IsFaulted)
+                {
+                    Log.Error(r.Exception.ToString());
+                    return;
+                }
+
                 // An empty page past the first one steps m_skip back without re-querying, so the
                 // current list stays shown, e.g. skip 30 returning nothing leaves skip at 20.
                 if (!r.Result.Any() && Skip > 0)

@@ -90,6 +90,9 @@ namespace Cyritor.ViewModels
             get => m_subScene;
             set
             {
+                // A detail scene is built anew each time it opens, so the one replaced here is
+                // released.
+                (m_subScene?.DataContext as IssueDetailViewModel)?.Dispose();
                 m_subScene = value;
                 OnPropertyChanged();
             }

@@ -84,16 +84,20 @@ namespace Cyritor.ViewModels {
     private async void CheckVersion() {
       try {
         // The continuation is scheduled on the UI context so the notice and page switch run on the
-        // dispatcher; the stored-token login is tried whether or not an update exists.
+        // dispatcher; the stored-token login is tried whether or not an update exists, and also
+        // when the version check failed.
         await m_parent.IsUpgradable()
                         .ContinueWith(async (r) => {
                           // Reading Result here does not block, because ContinueWith runs only
-                          // after IsUpgradable has finished; a fault in it rethrows here.
-                          if (r.Result) {
+                          // after IsUpgradable has finished.
+                          if (r.IsFaulted) {
+                            Log.Error(r.Exception.Message);
+                          } else if (r.Result) {
                             ShowNotification();
                           }
                           await TryRefreshLogin().ConfigureAwait(false);
                         }, TaskScheduler.FromCurrentSynchronizationContext())
+                        .Unwrap()
                         .ConfigureAwait(false);
       } catch (Exception ex) {
         Log.Error(ex.Message);

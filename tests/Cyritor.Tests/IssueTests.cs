@@ -44,6 +44,12 @@ public class IssueTests
     {
         { "statuses or'ed, and'ed with a priority", new() { StatusIds = new[] { Ids.ToDo, Ids.Done }, PriorityId = Ids.Low }, null, new[] { 3 } },
         { "a label's any()", new() { TagIds = new[] { Ids.Label(15) } }, null, new[] { 3 } },
+        { "several ids of each kind or'ed", new()
+        {
+            TagIds = new[] { Ids.Label(15), Ids.Label(14) }, BuildingMetaDataIds = new[] { Ids.Label(13), Ids.Label(11) },
+            FloorMetaDataIds = new[] { Ids.Label(12), Ids.Label(13) }, DisciplineMetaDataIds = new[] { Ids.Label(10), Ids.Label(9) },
+            AssignedCollaboratorIds = new[] { Ids.Collaborator(1), Ids.Collaborator(2) }
+        }, null, new[] { 1, 3 } },
         { "dates, both bounds kept", new() { DueDateBefore = new DateTime(2024, 4, 20), CreationDateAfter = new DateTime(2024, 2, 10) }, null, new[] { 2, 3 } },
         { "a keyword with a quote", null, "Architect's", new[] { 3 } },
         { "a number as keyword", null, "2", new[] { 2, 1 } },
