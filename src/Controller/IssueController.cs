@@ -73,7 +73,7 @@ public class IssueController
         return m_apiService.GetListByIdsAsync<CommentDto>(ids);
     }
 
-    public async Task<List<Viewpoint>> GetViewpontsAsync(string[] ids)
+    public async Task<List<Viewpoint>> GetViewpointsAsync(string[] ids)
     {
         var dtos = await m_apiService.GetListByIdsAsync<ViewpointDto>(ids).ConfigureAwait(false);
         return dtos.Select(ToViewpoint).ToList();

@@ -70,10 +70,10 @@ namespace Cyritor.Helper
                     SetContent(history, "LogDescriptionChanged", oldValue, newValue);
                     break;
                 case "issuestatus":
-                    SetContent(history, "LogStatusChanged", LabelNames(CyritorViewModel.Statues, oldValue), LabelNames(CyritorViewModel.Statues, newValue));
+                    SetContent(history, "LogStatusChanged", LabelNames(CyritorViewModel.Statuses, oldValue), LabelNames(CyritorViewModel.Statuses, newValue));
                     break;
                 case "issuepriority":
-                    SetContent(history, "LogPriorityChanged", LabelNames(CyritorViewModel.Prirorities, oldValue), LabelNames(CyritorViewModel.Prirorities, newValue));
+                    SetContent(history, "LogPriorityChanged", LabelNames(CyritorViewModel.Priorities, oldValue), LabelNames(CyritorViewModel.Priorities, newValue));
                     break;
                 case "issuetype":
                     SetContent(history, "LogTypeChanged", LabelNames(CyritorViewModel.Types, oldValue), LabelNames(CyritorViewModel.Types, newValue));

@@ -29,7 +29,7 @@ public class PaginationButton : Button
     /// The registered name comes from nameof(PaginationButtonType), so styles and bindings refer to
     /// PaginationButtonType, not to this field's name. The default is Normal.
     /// </summary>
-    public static readonly DependencyProperty PaginatioButtonTypeProperty =
+    public static readonly DependencyProperty PaginationButtonTypeProperty =
         DependencyProperty.Register(nameof(PaginationButtonType), typeof(PaginationButtonType), typeof(PaginationButton), new PropertyMetadata(PaginationButtonType.Normal));
 
     /// <summary>
@@ -37,8 +37,8 @@ public class PaginationButton : Button
     /// </summary>
     public PaginationButtonType PaginationButtonType
     {
-        get => (PaginationButtonType)GetValue(PaginatioButtonTypeProperty);
-        set => SetValue(PaginatioButtonTypeProperty, value);
+        get => (PaginationButtonType)GetValue(PaginationButtonTypeProperty);
+        set => SetValue(PaginationButtonTypeProperty, value);
     }
 
 }

@@ -101,7 +101,7 @@ namespace Cyritor.Services
             // handler.
             if (m_userAddedProjectHandler == null)
             {
-                m_userAddedProjectHandler = m_apiService.SubscribeUserAddedToProjectHandler(HandlerUserAddedToProjectAsync);
+                m_userAddedProjectHandler = m_apiService.SubscribeUserAddedToProjectHandler(HandleUserAddedToProjectAsync);
             }
 
             if (m_userRemovedProjectHandler == null)
@@ -121,7 +121,7 @@ namespace Cyritor.Services
         /// Notices about other users are ignored; for the current user, membership is read again
         /// from the server.
         /// </summary>
-        private async System.Threading.Tasks.Task HandlerUserAddedToProjectAsync(string userId, string projectId)
+        private async System.Threading.Tasks.Task HandleUserAddedToProjectAsync(string userId, string projectId)
         {
             if (CurrentUser?.Id == userId)
             {

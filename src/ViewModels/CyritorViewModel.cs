@@ -71,8 +71,8 @@ namespace Cyritor.ViewModels {
     public IReadOnlyList<LabelDto> BuildingDtos { get; private set; } = null;
     public IReadOnlyList<LabelDto> FloorDtos { get; private set; } = null;
 
-    public static IReadOnlyList<LabelDto> Prirorities { get; private set; } = new List<LabelDto>();
-    public static IReadOnlyList<LabelDto> Statues { get; private set; } = new List<LabelDto>();
+    public static IReadOnlyList<LabelDto> Priorities { get; private set; } = new List<LabelDto>();
+    public static IReadOnlyList<LabelDto> Statuses { get; private set; } = new List<LabelDto>();
     public static IReadOnlyList<LabelDto> Types { get; private set; } = new List<LabelDto>();
 
     public static Dictionary<string,Color> StatusColorMap { get; private set; } = new Dictionary<string, Color>();
@@ -259,13 +259,13 @@ namespace Cyritor.ViewModels {
       var statusColorMap = new Dictionary<string, Color>();
       var typeColorMap = new Dictionary<string, Color>();
       try {
-        Prirorities = await m_syncService.IssueController
+        Priorities = await m_syncService.IssueController
                                .GetLabelsDtoAsync(DtosLabelType.Priority)
                                .ConfigureAwait(false);
-        Statues = await m_syncService.IssueController
+        Statuses = await m_syncService.IssueController
                             .GetLabelsDtoAsync(DtosLabelType.Status)
                             .ConfigureAwait(false);
-        foreach (var item in Statues) {
+        foreach (var item in Statuses) {
           if (!string.IsNullOrEmpty(item.Name)
             && statusColorMap.ContainsKey(item.Name) == false) {
             statusColorMap.Add(item.Name, GetColorFromVisoColor(item.Color));
@@ -390,12 +390,12 @@ namespace Cyritor.ViewModels {
     /// IFC name is reused.
     /// </summary>
     private static void SetPropertySetContent(CustomPropertySet propertySet, string[] subTexts) {
-      var aPropery = new PropertyMap();
-      aPropery.IFCProperty = subTexts[0];
-      aPropery.Type = subTexts[1];
-      aPropery.RevitProperty = subTexts.Length == 3 ? subTexts[2] : subTexts[0];
+      var property = new PropertyMap();
+      property.IFCProperty = subTexts[0];
+      property.Type = subTexts[1];
+      property.RevitProperty = subTexts.Length == 3 ? subTexts[2] : subTexts[0];
 
-      propertySet.Properties.Add(aPropery);
+      propertySet.Properties.Add(property);
     }
 
     /// <summary>

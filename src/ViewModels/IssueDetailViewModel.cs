@@ -344,7 +344,7 @@ public class IssueDetailViewModel :
     /// </summary>
     private async void RetrieveViewpointsAsync(bool isRefresh = true)
     {
-        Issue.Viewpoints = await m_syncService.IssueController.GetViewpontsAsync(Issue.ViewpointIds.ToArray()).ConfigureAwait(false);
+        Issue.Viewpoints = await m_syncService.IssueController.GetViewpointsAsync(Issue.ViewpointIds.ToArray()).ConfigureAwait(false);
         Viewpoints = new ObservableCollection<Viewpoint>(Issue.Viewpoints);
         if (isRefresh)
         {
@@ -557,9 +557,9 @@ public class IssueDetailViewModel :
     /// </summary>
     private void SetIssueStatuses()
     {
-        // The list is copied so that removing an entry leaves the shared CyritorViewModel.Statues
+        // The list is copied so that removing an entry leaves the shared CyritorViewModel.Statuses
         // intact.
-        List<LabelDto> statuses = new(CyritorViewModel.Statues);
+        List<LabelDto> statuses = new(CyritorViewModel.Statuses);
         if (Issue.Status != null)
         {
             if (Issue.Status?.Order != 4)
@@ -818,6 +818,6 @@ public class IssueDetailViewModel :
     private string GetStatusId(string? name )
     {
         // This returns null when no status has that name. UpdateStatus then receives a null id.
-        return CyritorViewModel.Statues.FirstOrDefault(s => s.Name == name)?.Id;
+        return CyritorViewModel.Statuses.FirstOrDefault(s => s.Name == name)?.Id;
     }
 }

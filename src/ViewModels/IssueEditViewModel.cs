@@ -368,12 +368,12 @@ namespace Cyritor.ViewModels
 				Label = CyritorViewModel.LanguageResource["NewIssue"] as string;
 				Issue = new Issue();
 				Issue.ProjectId = m_parent.Project.Id;
-				Issue.Status = CyritorViewModel.Statues.SingleOrDefault(s => s.DefaultLabelKind == DefaultLabelKind.ToDo)
-					?? CyritorViewModel.Statues.SingleOrDefault(s => s.IsDefault)
-					?? CyritorViewModel.Statues.FirstOrDefault();
-				Priority = (CyritorViewModel.Prirorities.SingleOrDefault(p => p.DefaultLabelKind == DefaultLabelKind.Low)
-					?? CyritorViewModel.Prirorities.SingleOrDefault(p => p.IsDefault)
-					?? CyritorViewModel.Prirorities.FirstOrDefault())?.Name;
+				Issue.Status = CyritorViewModel.Statuses.SingleOrDefault(s => s.DefaultLabelKind == DefaultLabelKind.ToDo)
+					?? CyritorViewModel.Statuses.SingleOrDefault(s => s.IsDefault)
+					?? CyritorViewModel.Statuses.FirstOrDefault();
+				Priority = (CyritorViewModel.Priorities.SingleOrDefault(p => p.DefaultLabelKind == DefaultLabelKind.Low)
+					?? CyritorViewModel.Priorities.SingleOrDefault(p => p.IsDefault)
+					?? CyritorViewModel.Priorities.FirstOrDefault())?.Name;
 
 				Type = (CyritorViewModel.Types.SingleOrDefault(t => t.DefaultLabelKind == DefaultLabelKind.Issue)
 					?? CyritorViewModel.Types.SingleOrDefault(t => t.IsDefault)
@@ -419,7 +419,7 @@ namespace Cyritor.ViewModels
 			}
 
 			Roles = roles;
-			Priorities = CyritorViewModel.Prirorities.Select(p => p.Name).ToList();
+			Priorities = CyritorViewModel.Priorities.Select(p => p.Name).ToList();
 			Types = CyritorViewModel.Types.Select(t => t.Name).ToList();
 
 			Disciplines = m_parent.DisciplineDtos.Select(d => new CheckItem()
@@ -484,7 +484,7 @@ namespace Cyritor.ViewModels
 
 		private Shared.Descriptors.LabelDto GetPriority(string priority)
 		{
-			return CyritorViewModel.Prirorities.SingleOrDefault(p => p.Name == priority);
+			return CyritorViewModel.Priorities.SingleOrDefault(p => p.Name == priority);
 		}
 
 		private Shared.Descriptors.LabelDto GetType(string type)

@@ -165,7 +165,7 @@ public class IssueFilterViewModel : BaseViewModel
         filter.Priority = s_allString;
         if (!string.IsNullOrEmpty(filterDto.PriorityId))
         {
-            var priority = CyritorViewModel.Prirorities.FirstOrDefault(p => p.Id == filterDto.PriorityId);
+            var priority = CyritorViewModel.Priorities.FirstOrDefault(p => p.Id == filterDto.PriorityId);
             if (priority != null)
                 filter.Priority = priority.Name;
         }
@@ -219,10 +219,10 @@ public class IssueFilterViewModel : BaseViewModel
         filter.Discipline = AllLabelDto();
         if (filterDto.DisciplineMetaDataIds != null && filterDto.DisciplineMetaDataIds.Any())
         {
-            var disciplin = m_parent.DisciplineDtos.FirstOrDefault(d => d.Id == filterDto.DisciplineMetaDataIds.First());
-            if (disciplin != null)
+            var discipline = m_parent.DisciplineDtos.FirstOrDefault(d => d.Id == filterDto.DisciplineMetaDataIds.First());
+            if (discipline != null)
             {
-                filter.Discipline = disciplin;
+                filter.Discipline = discipline;
             }
         }
 
@@ -291,7 +291,7 @@ public class IssueFilterViewModel : BaseViewModel
 
         // A status is pre-checked when its id is in the loaded filter; SetStatusIds then fills the
         // summary text.
-        Statuses = CyritorViewModel.Statues.Select(s => new CheckItem
+        Statuses = CyritorViewModel.Statuses.Select(s => new CheckItem
         {
             Id = s.Id,
             Name = s.Name,
@@ -420,7 +420,7 @@ public class IssueFilterViewModel : BaseViewModel
 
         // The lookup is by display name, so two priorities that share a name resolve to the first
         // one; types, work phases and tags behave the same way.
-        var priority = CyritorViewModel.Prirorities.FirstOrDefault(p => p.Name == FilterData.Priority);
+        var priority = CyritorViewModel.Priorities.FirstOrDefault(p => p.Name == FilterData.Priority);
         if (priority != null)
         {
             issueFilter.PriorityId = priority.Id;
@@ -493,7 +493,7 @@ public class IssueFilterViewModel : BaseViewModel
     private List<string> GetPriorityNames()
     {
         var ret = new List<string> { s_allString };
-        ret.AddRange(CyritorViewModel.Prirorities.Select(p => p.Name));
+        ret.AddRange(CyritorViewModel.Priorities.Select(p => p.Name));
         return ret;
     }
 

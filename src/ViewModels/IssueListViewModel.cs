@@ -101,7 +101,7 @@ public class IssueListViewModel : BaseViewModel
         set
         {
             m_owner = value;
-            GetLastestIssues();
+            GetLatestIssues();
             OnPropertyChanged();
         }
     }
@@ -122,7 +122,7 @@ public class IssueListViewModel : BaseViewModel
         set
         {
             m_keyword = value;
-            GetLastestIssues();
+            GetLatestIssues();
             OnPropertyChanged();
         }
     }
@@ -261,7 +261,7 @@ public class IssueListViewModel : BaseViewModel
         }, TaskScheduler.FromCurrentSynchronizationContext()).ConfigureAwait(false);
     }
 
-    private void GetLastestIssues()
+    private void GetLatestIssues()
     {
         // Writing the field, not Skip, avoids the setter starting a second request.
         m_skip = 0;
@@ -337,9 +337,9 @@ public class IssueListViewModel : BaseViewModel
         CyritorViewModel.AppMain.OpenIssueWindow(null, m_parent);
     }
 
-    private void GotoDetailScene(Models.Issue seletedIssue)
+    private void GotoDetailScene(Models.Issue selectedIssue)
     {
-        m_parent.OpenIssueDetailScene(seletedIssue);
+        m_parent.OpenIssueDetailScene(selectedIssue);
     }
 
     private void GotoFilterScene(object obj)
@@ -350,14 +350,14 @@ public class IssueListViewModel : BaseViewModel
     /// <summary>
     /// 指摘事項のリストからある指摘事項を選択時に、選択した指摘事項に関れれした部分が属性付きで色違いで表示して
     /// </summary>
-    /// <param name="seletedIssue">指摘事項のリストから選択した指摘事項</param>
-    private void OnSelectIssue(Models.Issue seletedIssue)
+    /// <param name="selectedIssue">指摘事項のリストから選択した指摘事項</param>
+    private void OnSelectIssue(Models.Issue selectedIssue)
     {
         // Only issues with components highlight anything; an empty component list leaves the view
         // unchanged.
-        if(seletedIssue is null) return;
+        if(selectedIssue is null) return;
         
-        var components = seletedIssue.Components.Select(c => c.IfcGuid).ToList();
+        var components = selectedIssue.Components.Select(c => c.IfcGuid).ToList();
         if(components.Any())
             CyritorViewModel.AppMain.HighlightComponents(components);
     }

@@ -118,12 +118,12 @@ public class IssueTests
         var issue = Assert.Single(await issues.GetIssuesAsync(new[] { Ids.Issue(1) }));
         var comments = await issues.GetCommentsAsync(issue.CommentIds.ToArray());
         Assert.Contains(comments, c => c.Text == "Water comes in at the hatch." && c.AuthorId == Ids.Collaborator(2));
-        var viewpoint = Assert.Single(await issues.GetViewpontsAsync(issue.ViewpointIds.ToArray()));
+        var viewpoint = Assert.Single(await issues.GetViewpointsAsync(issue.ViewpointIds.ToArray()));
         Assert.Equal(Client.Png, File.ReadAllBytes(viewpoint.SnapShot));
         using (File.Open(viewpoint.SnapShot, FileMode.Open, FileAccess.Read, FileShare.None))
         {
             // As a view's Image holds it: reading the issue again leaves the file alone.
-            Assert.Single(await issues.GetViewpontsAsync(issue.ViewpointIds.ToArray()));
+            Assert.Single(await issues.GetViewpointsAsync(issue.ViewpointIds.ToArray()));
         }
 
         var log = await issues.GetIssueLogDtoAsync(issue.IssueLogId);
@@ -133,7 +133,7 @@ public class IssueTests
         Assert.Equal(("HO_ARC_M3_001.ifc", 2), (document.Name, document.VersionNumber));
         var child = Assert.Single(await issues.GetIssuesAsync(issue.ChildrenIds.ToArray()));
         Assert.Equal("Seal the roof hatch", child.Title);
-        Assert.Empty(await issues.GetViewpontsAsync(child.ViewpointIds.ToArray()));
+        Assert.Empty(await issues.GetViewpointsAsync(child.ViewpointIds.ToArray()));
 
         var comment = await client.Api.PostAsync<PersistCommentDto, CommentDto>(new PersistCommentDto
         {
