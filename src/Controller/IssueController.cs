@@ -177,7 +177,7 @@ public class IssueController
         return m_apiService.SendAsync<TIn, TOut>(HttpMethod.Post, endpoint, dto);
     }
 
-    public Task<TOut> PatchByEndpoint<TOut, TIn>(string endpoint, TIn dto)
+    public Task<TOut> PatchByEndpointAsync<TOut, TIn>(string endpoint, TIn dto)
     {
         return m_apiService.SendAsync<TIn, TOut>(HttpMethod.Patch, endpoint, dto);
     }

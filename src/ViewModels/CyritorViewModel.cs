@@ -34,7 +34,7 @@ namespace Cyritor.ViewModels {
     private const string REVIT = "Revit";
     private const string ENABLEUSERDEFINED = "EnableUserDefined";
     private const string USERDEFINEDFILE = "UserDefinedFile";
-    private const string PROPERTYSETSPLITOR = "PropertySet:";
+    private const string PROPERTYSETMARKER = "PropertySet:";
 
     private readonly CyritorController m_cyritorController;
     private readonly Setting m_setting;
@@ -416,7 +416,7 @@ namespace Cyritor.ViewModels {
     /// </summary>
     private static LineKind GetLineKind(string[] items) {
       if (items.Any()) {
-        var compared = string.Compare(items[0], PROPERTYSETSPLITOR, StringComparison.InvariantCultureIgnoreCase);
+        var compared = string.Compare(items[0], PROPERTYSETMARKER, StringComparison.InvariantCultureIgnoreCase);
         if (compared != 0) return LineKind.Content;
 
         return LineKind.Start;

@@ -193,7 +193,7 @@ namespace Cyritor.ViewModels
 						                      Building = Building.Id,
 						                      Floor = Floor.Id
 					                      };
-					await m_controller.PatchByEndpoint<DocumentVersionDto, PersistDocumentVersionDto>("documentVersion/import", persistDocument).ConfigureAwait(false);
+					await m_controller.PatchByEndpointAsync<DocumentVersionDto, PersistDocumentVersionDto>("documentVersion/import", persistDocument).ConfigureAwait(false);
 				}
 				m_parent.SetNewExportHistory(document);
 			}

@@ -284,7 +284,7 @@ namespace Cyritor.ViewModels
             GetLabelDtos();
             InsertModel();
             // The project folder has to exist before any download is moved into it by
-            // GetModelPath/AddFileExtension.
+            // GetModelPath/MoveDownloadedFile.
             CreateRevitFolder();
         }
 
@@ -483,7 +483,7 @@ namespace Cyritor.ViewModels
                         string sourcePath = await m_controller.GetModelPathAsync(fileId).ConfigureAwait(false);
                         // A download that yields no file is skipped silently, so the import can
                         // contain fewer files than the rows selected.
-                        if (AddFileExtension(filePath, sourcePath))
+                        if (MoveDownloadedFile(filePath, sourcePath))
                         {
                             files.Add(filePath);
                         }
@@ -521,7 +521,7 @@ namespace Cyritor.ViewModels
         /// Moves the downloaded file to its final name under the project folder. Returns false when
         /// the source does not exist.
         /// </summary>
-        private bool AddFileExtension(string dest, string source)
+        private bool MoveDownloadedFile(string dest, string source)
         {
             bool isSuccessfull = false;
             if (File.Exists(source))

@@ -342,11 +342,11 @@ public class IssueDetailViewModel :
     /// it, and a fault here is not caught. After ConfigureAwait(false) the rest can resume off the
     /// UI thread, so Viewpoints and SelectedViewpoint may be set from a pool thread.
     /// </summary>
-    private async void RetrieveViewpointsAsync(bool isRefresh = true)
+    private async void RetrieveViewpointsAsync(bool selectFirst = true)
     {
         Issue.Viewpoints = await m_syncService.IssueController.GetViewpointsAsync(Issue.ViewpointIds.ToArray()).ConfigureAwait(false);
         Viewpoints = new ObservableCollection<Viewpoint>(Issue.Viewpoints);
-        if (isRefresh)
+        if (selectFirst)
         {
             // Only the first load picks a viewpoint. Picking one calls ShowViewpoint, so a sync
             // refresh passes false to leave the current 3D view unchanged.

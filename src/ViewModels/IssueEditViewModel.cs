@@ -487,7 +487,7 @@ namespace Cyritor.ViewModels
 			return CyritorViewModel.Priorities.SingleOrDefault(p => p.Name == priority);
 		}
 
-		private Shared.Descriptors.LabelDto GetType(string type)
+		private Shared.Descriptors.LabelDto GetIssueType(string type)
 		{
 			return CyritorViewModel.Types.SingleOrDefault(t => t.Name == type);
 		}
@@ -798,7 +798,7 @@ namespace Cyritor.ViewModels
 			// combo boxes. So the user's choice wins, and StatusId still comes from Issue.Status.
 			SetDescriptorIds();
 			Issue.PriorityId = GetPriority(Priority)?.Id;
-			Issue.TypeId = GetType(Type)?.Id;
+			Issue.TypeId = GetIssueType(Type)?.Id;
 
 			if (m_issue == null)
 			{

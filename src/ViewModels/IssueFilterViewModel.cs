@@ -35,7 +35,7 @@ public class IssueFilterViewModel : BaseViewModel
     /// </summary>
     private static CollaboratorDto s_allUser = AllUserDto();
 
-    public const string REVIT = "Revit-IssueFilter";
+    public const string ISSUEFILTERNAME = "Revit-IssueFilter";
 
     private readonly IssuePageViewModel m_parent;
 
@@ -305,7 +305,7 @@ public class IssueFilterViewModel : BaseViewModel
 
         WorkPhases = GetWorkPhases();
 
-        RetrieveTagsAsync();
+        RetrieveTags();
 
         Users = new List<CollaboratorDto>();
         Users.Add(s_allUser);
@@ -313,9 +313,9 @@ public class IssueFilterViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// Runs synchronously despite its name; it builds the tag names list with "All" first.
+    /// Builds the tag names list with "All" first.
     /// </summary>
-    private void RetrieveTagsAsync()
+    private void RetrieveTags()
     {
         Tags = new List<string>();
         Tags.Add(s_allString);
@@ -370,7 +370,7 @@ public class IssueFilterViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// Wraps the settings in a private issue query named by REVIT under the current query id.
+    /// Wraps the settings in a private issue query named by ISSUEFILTERNAME under the current query id.
     /// </summary>
     private PersistsQueryFilterDto GetPersistQueryDto()
     {
@@ -382,7 +382,7 @@ public class IssueFilterViewModel : BaseViewModel
             ProjectId = m_parent.Project.Id,
             Name = new()
             {
-                Value = REVIT,
+                Value = ISSUEFILTERNAME,
             }
         };
 

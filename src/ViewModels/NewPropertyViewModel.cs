@@ -14,7 +14,7 @@ namespace Cyritor.ViewModels {
       get => m_newProperty;
       set {
         m_newProperty = value;
-        CheckValuable();
+        CheckNewProperty();
         OnPropertyChanged("NewProperty");
       }
     }
@@ -33,7 +33,7 @@ namespace Cyritor.ViewModels {
     /// Rejects a name already used by a Revit property, or the original name of a read-only
     /// property, and clears it. Clearing re-enters this setter once with an empty string.
     /// </summary>
-    private void CheckValuable() {
+    private void CheckNewProperty() {
       if (Process.RevitPropertyNames.Contains(NewProperty)
         || Process.Error == ImportError.IsReadOnly && NewProperty.Equals(Process.PropertyName)) {
         var content = CyritorViewModel.LanguageResource["DuplicateProperty"] as string;

@@ -16,9 +16,9 @@ namespace Cyritor.Views
             this.Resources.MergedDictionaries.Add(CyritorViewModel.LanguageResource);
             // Each edit control builds its own view model around the given issue and reports back
             // through the parent.
-            var dataSet = new IssueEditViewModel(issue, parent);
+            var vm = new IssueEditViewModel(issue, parent);
 
-            this.DataContext = dataSet;
+            this.DataContext = vm;
         }
     }
 }

@@ -42,7 +42,7 @@ public class DocumentTests
         Assert.True(reports > 0);
 
         var before = (await client.Api.GetListAsync<RevisionDto>("model", null)).Last(r => r.Id == Ids.Of("6603", 1)).ChangedFile;
-        var imported = await issues.PatchByEndpoint<DocumentVersionDto, PersistDocumentVersionDto>("documentVersion/import",
+        var imported = await issues.PatchByEndpointAsync<DocumentVersionDto, PersistDocumentVersionDto>("documentVersion/import",
             new PersistDocumentVersionDto { Id = version.Id, Discipline = Ids.Label(9), Building = Ids.Label(11), Floor = Ids.Label(12) });
         Assert.Equal(version.Id, imported.Id);
         var after = (await client.Api.GetListAsync<RevisionDto>("model", null)).Last(r => r.Id == Ids.Of("6603", 1)).ChangedFile;

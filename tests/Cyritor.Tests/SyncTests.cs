@@ -97,7 +97,7 @@ public class SyncTests
         File.WriteAllText(file, "ISO-10303-21;\nEND-ISO-10303-21;\n");
         var (_, uploaded) = await bob.Issues.UploadDocumentAsync(file, Ids.Harbour, Ids.Shared);
         Assert.Equal(uploaded.Single().Id, (await Client.WaitAsync(versions)).DocumentVersion.Single().Id);
-        await bob.Issues.PatchByEndpoint<DocumentVersionDto, PersistDocumentVersionDto>("documentVersion/import",
+        await bob.Issues.PatchByEndpointAsync<DocumentVersionDto, PersistDocumentVersionDto>("documentVersion/import",
             new PersistDocumentVersionDto { Id = uploaded.Single().Id, Discipline = Ids.Label(9), Building = Ids.Label(11), Floor = Ids.Label(12) });
         Assert.Equal(uploaded.Single().FileId, (await Client.WaitAsync(models)).Models.Single().FileId);
         Assert.Equal(new[] { uploaded.Single().Id }, (await Client.WaitAsync(processes)).ProcessIds);
