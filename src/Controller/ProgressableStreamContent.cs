@@ -57,22 +57,22 @@ internal class ProgressableStreamContent : HttpContent
             // receive a total of 0.
             TryComputeLength(out var size);
             long uploaded = 0L;
-            using (Stream s = await m_content.ReadAsStreamAsync())
+            using (Stream source = await m_content.ReadAsStreamAsync())
             {
                 while (true)
                 {
                     // Stops at the first read of zero bytes, which marks end of stream.
-                    int num = s.Read(buffer, 0, buffer.Length);
-                    if (num <= 0)
+                    int read = source.Read(buffer, 0, buffer.Length);
+                    if (read <= 0)
                     {
                         break;
                     }
 
-                    uploaded += num;
+                    uploaded += read;
                     // Progress is reported before the chunk is written, so the callback sees the
                     // count including the chunk about to be sent.
                     m_progress?.Invoke(uploaded, size);
-                    stream.Write(buffer, 0, num);
+                    stream.Write(buffer, 0, read);
                     // Flushing each chunk pushes it out now, so progress tracks the data actually
                     // handed to the transport.
                     stream.Flush();

@@ -130,17 +130,17 @@ namespace Cyritor.ViewModels {
     /// </summary>
     public static void SetEnableUserDefined(bool userDefined) {
       EnableUserDefined = userDefined;
-      using (var subKey1 = Registry.CurrentUser.CreateSubKey(CYRITOR))
-      using (var subKey2 = subKey1.CreateSubKey(REVIT)) {
-        subKey2.SetValue(ENABLEUSERDEFINED, userDefined);
+      using (var rootKey = Registry.CurrentUser.CreateSubKey(CYRITOR))
+      using (var appKey = rootKey.CreateSubKey(REVIT)) {
+        appKey.SetValue(ENABLEUSERDEFINED, userDefined);
       }
     }
 
     public static void SetUserDefinedFile(string filePath) {
       UserDefinedFilePath = filePath;
-      using (var subKey1 = Registry.CurrentUser.CreateSubKey(CYRITOR))
-      using (var subKey2 = subKey1.CreateSubKey(REVIT)) {
-        subKey2.SetValue(USERDEFINEDFILE, filePath);
+      using (var rootKey = Registry.CurrentUser.CreateSubKey(CYRITOR))
+      using (var appKey = rootKey.CreateSubKey(REVIT)) {
+        appKey.SetValue(USERDEFINEDFILE, filePath);
       }
     }
     #endregion
@@ -294,8 +294,8 @@ namespace Cyritor.ViewModels {
     private Color GetColorFromVisoColor(string clr) {
       Color result;
 
-      var tmp = clr.Replace("#", "").Trim();
-      var colors = StringToByteArray(tmp);
+      var hex = clr.Replace("#", "").Trim();
+      var colors = StringToByteArray(hex);
       if (colors.Length == 3) {
         result = Color.FromRgb(colors[0], colors[1], colors[2]);
       } else if (colors.Length == 4) {
@@ -340,12 +340,12 @@ namespace Cyritor.ViewModels {
     }
 
     public static bool IsActionAllowed(CollaboratorRoleDefinitionDto role, RoleAction action) {
-      var tmp = role.Actions.FirstOrDefault(a => a.Action == action);
-      if (tmp == null) {
+      var roleAction = role.Actions.FirstOrDefault(a => a.Action == action);
+      if (roleAction == null) {
         return false;
       }
 
-      return tmp.IsAllowed;
+      return roleAction.IsAllowed;
     }
 
     /// <summary>
@@ -358,25 +358,25 @@ namespace Cyritor.ViewModels {
 
       using (var sr = new StreamReader(UserDefinedFilePath)) {
         string line;
-        CustomPropertySet temp = null;
+        CustomPropertySet propertySet = null;
         while ((line = sr.ReadLine()) != null) {
           var subTexts = line.Split(new char[] { '\t' }, StringSplitOptions.RemoveEmptyEntries);
           switch (GetLineKind(subTexts)) {
             case LineKind.Start:
               // A start line short of its four fields opens no set, so its lines are skipped.
-              temp = subTexts.Length > 3 ? CreatePropertySet(subTexts) : null;
+              propertySet = subTexts.Length > 3 ? CreatePropertySet(subTexts) : null;
               break;
             case LineKind.Content:
               // A content line short of its two fields is skipped.
-              if (temp != null && subTexts.Length > 1) {
-                SetPropertySetContent(temp, subTexts);
+              if (propertySet != null && subTexts.Length > 1) {
+                SetPropertySetContent(propertySet, subTexts);
               }
               break;
             case LineKind.End:
-              if (temp != null) {
+              if (propertySet != null) {
                 // Add throws if two sets share a name.
-                PropertySetDictionary.Add(temp.PropertySetName, temp);
-                temp = null;
+                PropertySetDictionary.Add(propertySet.PropertySetName, propertySet);
+                propertySet = null;
               }
               break;
           }

@@ -170,14 +170,14 @@ namespace Cyritor.ViewModels
 			if (string.IsNullOrEmpty(file)) return;
 			// Renames the file to FileName while keeping its extension, e.g. "Linked.ifczip"
 			// becomes "Chosen.ifczip" when FileName is "Chosen".
-			string path2 = Path.Combine(folder, this.FileName + Path.GetExtension(file));
-			if (file != path2)
-				File.Move(file, path2);
-			(NetError res, IReadOnlyList<DocumentVersionDto> list) = await m_controller.UploadDocumentAsync(path2, m_project.Id, SelectedFolder.Id).ConfigureAwait(false);
+			string exportPath = Path.Combine(folder, this.FileName + Path.GetExtension(file));
+			if (file != exportPath)
+				File.Move(file, exportPath);
+			(NetError error, IReadOnlyList<DocumentVersionDto> documents) = await m_controller.UploadDocumentAsync(exportPath, m_project.Id, SelectedFolder.Id).ConfigureAwait(false);
 
-			if (res == NetError.NoError)
+			if (error == NetError.NoError)
 			{
-				var document = list.FirstOrDefault();
+				var document = documents.FirstOrDefault();
 				if (document == null)
 				{
 					throw new ArgumentNullException();

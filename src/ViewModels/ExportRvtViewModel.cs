@@ -131,11 +131,11 @@ namespace Cyritor.ViewModels
                     // SingleOrDefault throws if two returned documents share an id. The catch
                     // below handles that, so Docs is not replaced. A version whose document is not
                     // returned is dropped.
-                    var dc = docs.SingleOrDefault(dc => dc.Id == d.DocumentId);
-                    if (dc != null)
+                    var document = docs.SingleOrDefault(dc => dc.Id == d.DocumentId);
+                    if (document != null)
                         docDatas.Add(new DocData
                         {
-                            Name = dc.NormalizedName,
+                            Name = document.NormalizedName,
                             VersionNumber = d.VersionNumber,
                             CreationDate = d.CreationDate
                         });

@@ -267,14 +267,14 @@ namespace Cyritor.ViewModels
             string buildingId = model.Building;
             string floorId = model.Floor;
 
-            Models.ToList().ForEach(model =>
+            Models.ToList().ForEach(row =>
             {
-                if (model.IsSameKind(disciplineId, buildingId, floorId))
+                if (row.IsSameKind(disciplineId, buildingId, floorId))
                 {
                     // The refreshed dates list does not change the row's selected CreationDate.
-                    model.CreationDates = new ObservableCollection<DateTime>(GetCreationDates(disciplineId, buildingId, floorId));
-                    if (model.IsAddable())
-                        model.UpdatedVisibility = Visibility.Visible;
+                    row.CreationDates = new ObservableCollection<DateTime>(GetCreationDates(disciplineId, buildingId, floorId));
+                    if (row.IsAddable())
+                        row.UpdatedVisibility = Visibility.Visible;
                 }
             });
         }

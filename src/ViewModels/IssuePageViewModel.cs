@@ -223,14 +223,14 @@ namespace Cyritor.ViewModels
                 var viewpoints = originIssue.Viewpoints.Where(v => !v.Delete && string.IsNullOrEmpty(v.ViewpointId));
                 foreach (var viewpoint in viewpoints)
                 {
-                    var v = await m_controller
+                    var created = await m_controller
                         .CreateViewpointAsync(viewpoint, newIssue.IssueId, Project.Id)
                         .ConfigureAwait(false);
 
                     // The temp snapshot is deleted only after its viewpoint was created; if a
                     // request throws, the loop stops and later viewpoints keep their files and are
                     // not added.
-                    newIssue.ViewpointIds.Add(v.ViewpointId);
+                    newIssue.ViewpointIds.Add(created.ViewpointId);
                     DeleteTempFile(viewpoint.SnapShot);
                 }
             }
@@ -280,10 +280,10 @@ namespace Cyritor.ViewModels
         {
             // With no role loaded or no entry for the action, the action is denied.
             if (m_role is null) return false;
-            var m = m_role.Actions.FirstOrDefault(m => m.Action == action);
-            if (m is null) return false;
+            var roleAction = m_role.Actions.FirstOrDefault(a => a.Action == action);
+            if (roleAction is null) return false;
 
-            return m.IsAllowed;
+            return roleAction.IsAllowed;
         }
         /// <summary>
         /// 指摘事項が、あるユーザーから見えるかを確認する。
