@@ -44,7 +44,7 @@ public class CyritorController
         StorageService = new BaseStorageService(setting, setting, m_fileWrapper, new TimerFactory(), new DirectoryWrapper(), m_messagePackSerializerWrapper);
         ApiService = new BaseApiService(setting, StorageService, null);
         // Only German maps to "de-DE"; every other language falls back to "en-US".
-        ApiService.AcceptLanguage = ((setting.Language == Models.Language.German) ? "de-DE" : "en-US");
+        ApiService.AcceptLanguage = setting.Language == Models.Language.German ? "de-DE" : "en-US";
         ApiService.ClientId = "Cyritor Plugin Revit";
         AuthService = new BaseAuthService(ApiService, setting, setting, m_fileWrapper, m_messagePackSerializerWrapper, new DateTimeWrapper());
     }

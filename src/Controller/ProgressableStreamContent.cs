@@ -25,7 +25,7 @@ internal class ProgressableStreamContent : HttpContent
     /// Uses the default buffer size of 20480 bytes.
     /// </summary>
     public ProgressableStreamContent(HttpContent content, Action<long, long> progress)
-        : this(content, 20480, progress)
+        : this(content, DEFAULT_BUFFER_SIZE, progress)
     {
     }
 

@@ -170,8 +170,7 @@ namespace Cyritor.Helper
             
             if (!filters.Any())
                 return string.Empty;
-            string ret = "filter=" + string.Join(" and ", filters);
-            return ret;
+            return "filter=" + string.Join(" and ", filters);
         }
 
         /// <summary>

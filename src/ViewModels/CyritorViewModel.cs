@@ -191,26 +191,22 @@ namespace Cyritor.ViewModels {
     }
 
     private async Task<bool> GetMetaDataAsync(ProjectDto project) {
-      var roles = await SyncService
+      Roles = await SyncService
                             .IssueController
                             .m_apiService
                             .GetListAsync<CollaboratorGroupDto>("collaboratorgroup", null)
                             .ConfigureAwait(false);
-      Roles = roles;
 
-      var disciplines = await SyncService
+      DisciplineDtos = await SyncService
                               .IssueController
                               .GetLabelsDtoAsync(DtosLabelType.Discipline, project.Id)
                               .ConfigureAwait(false);
-      DisciplineDtos = disciplines;
-      var buildings = await SyncService.IssueController
+      BuildingDtos = await SyncService.IssueController
                              .GetLabelsDtoAsync(DtosLabelType.Building, project.Id)
                              .ConfigureAwait(false);
-      BuildingDtos = buildings;
-      var floors = await SyncService.IssueController
+      FloorDtos = await SyncService.IssueController
                           .GetLabelsDtoAsync(DtosLabelType.Floor, project.Id)
                           .ConfigureAwait(false);
-      FloorDtos = floors;
 
       return DisciplineDtos != null
         && BuildingDtos != null

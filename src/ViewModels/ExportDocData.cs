@@ -150,9 +150,8 @@ namespace Cyritor.ViewModels
 			// The precheck sends the name with ".ifc" appended, whatever extension the exported
 			// file actually has.
 			string endpoint = $"document/check?folderId={SelectedFolder.Id}";
-			var result = await m_controller.PostByEndpointAsync<DocumentUploadPrecheckResultDto, IEnumerable<string>>(
+			PrecheckResult = await m_controller.PostByEndpointAsync<DocumentUploadPrecheckResultDto, IEnumerable<string>>(
 				endpoint, new string[] {FileName + ".ifc"}).ConfigureAwait(false);
-			PrecheckResult = result;
 		}
 
 		public async Task ExportDocAsync(string folder)
@@ -227,8 +226,7 @@ namespace Cyritor.ViewModels
 				// An answer for a folder that is no longer selected is dropped.
 				if (folder != SelectedFolder) return;
 
-				var hashSet = result.ToHashSet();
-				FileNames = new ObservableCollection<string>(hashSet);
+				FileNames = new ObservableCollection<string>(result.ToHashSet());
 			}
 			catch (Exception e)
 			{

@@ -86,7 +86,7 @@ namespace Cyritor.ViewModels
             // Each enum name is used as a key into the language resource. A name with no entry, or
             // one that is not a string, shows up as null in the list.
             Intervals = Enum.GetNames(typeof(ExportInterval))
-                .Select(i => CyritorViewModel.LanguageResource[i.ToString()] as string)
+                .Select(i => CyritorViewModel.LanguageResource[i] as string)
                 .ToList();
             Interval = ExportInterval.Dayly;
             SelectCommand = new RelayCommand<FolderData>(OnSelectData);
@@ -142,8 +142,7 @@ namespace Cyritor.ViewModels
                 });
                 // Sorting ascending and then reversing gives newest first. Versions with equal
                 // dates come out in the reverse of their input order.
-                IOrderedEnumerable<DocData> dataOnlyWithCreationDate = docDatas.OrderBy(d => d.CreationDate);
-                Docs = new ObservableCollection<DocData>(dataOnlyWithCreationDate.Reverse());
+                Docs = new ObservableCollection<DocData>(docDatas.OrderBy(d => d.CreationDate).Reverse());
             }
             catch (Exception ex)
             {

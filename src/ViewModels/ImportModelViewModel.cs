@@ -523,14 +523,13 @@ namespace Cyritor.ViewModels
         /// </summary>
         private bool MoveDownloadedFile(string dest, string source)
         {
-            bool isSuccessfull = false;
             if (File.Exists(source))
             {
                 File.Move(source, dest);
-                isSuccessfull = true;
+                return true;
             }
 
-            return isSuccessfull;
+            return false;
         }
 
         private string GetModelPath(ImportModelData file)

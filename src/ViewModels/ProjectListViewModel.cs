@@ -115,7 +115,7 @@ namespace Cyritor.ViewModels {
         m_parent.GotoContainerPage(project);
       } catch (ApiRequestException ex) {
         var title = CyritorViewModel.LanguageResource["Error"] as string;
-        CyritorViewModel.AppMain.VisoMessage(title, ex.Message.ToString());
+        CyritorViewModel.AppMain.VisoMessage(title, ex.Message);
         Log.Error(ex.ToString());
       } catch (Exception ex) {
         var title = CyritorViewModel.LanguageResource["Error"] as string;

@@ -44,7 +44,7 @@ namespace Cyritor.Views
 
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(d); i++)
             {
-                var scrollViewer = FindScrollViewer(VisualTreeHelper.GetChild((d), i));
+                var scrollViewer = FindScrollViewer(VisualTreeHelper.GetChild(d, i));
                 if (scrollViewer != null)
                     return scrollViewer;
             }
