@@ -12,7 +12,7 @@ namespace Cyritor.Tests;
 public class DocumentTests
 {
     /// <summary>
-    /// Job 9: the folder's names, the name check, the upload as the predicted version, and its
+    /// The folder's names, the name check, the upload as the predicted version, and its
     /// import as the newest file of the model with the same labels.
     /// </summary>
     [Fact]
@@ -71,7 +71,7 @@ public class DocumentTests
     }
 
     /// <summary>
-    /// Job 10: the project's document versions, each with its document.
+    /// The project's document versions, each with its document.
     /// </summary>
     [Fact]
     public async Task DocumentVersionsWithTheirDocuments()
@@ -85,7 +85,7 @@ public class DocumentTests
     }
 
     /// <summary>
-    /// Job 11: a plan file goes into the chosen folder and can be read back.
+    /// A plan file goes into the chosen folder and can be read back.
     /// </summary>
     [Fact]
     public async Task PlanFileIsUploaded()

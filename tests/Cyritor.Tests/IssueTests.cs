@@ -18,7 +18,7 @@ namespace Cyritor.Tests;
 public class IssueTests
 {
     /// <summary>
-    /// Job 5: the role, then the list query with a filter, top and skip: newest edit first, labels
+    /// The role, then the list query with a filter, top and skip: newest edit first, labels
     /// and users resolved; a page past the end is empty.
     /// </summary>
     [Fact]
@@ -56,7 +56,7 @@ public class IssueTests
     };
 
     /// <summary>
-    /// Job 6's filter combinations, as ODataHelper writes them and the service evaluates them.
+    /// The filter combinations, as ODataHelper writes them and the service evaluates them.
     /// </summary>
     [Theory]
     [MemberData(nameof(Filters))]
@@ -68,7 +68,7 @@ public class IssueTests
     }
 
     /// <summary>
-    /// Job 5: a keyword that holds "&amp;" reaches the service whole.
+    /// A keyword that holds "&amp;" reaches the service whole.
     /// </summary>
     [Fact]
     public async Task KeywordWithAmpersandFindsItsIssue()
@@ -80,7 +80,7 @@ public class IssueTests
     }
 
     /// <summary>
-    /// Job 6: the filter is saved by PostAsync then changed by PatchAsync, and found again the way
+    /// The filter is saved by PostAsync then changed by PatchAsync, and found again the way
     /// IssueListViewModel looks for it.
     /// </summary>
     [Fact]
@@ -107,7 +107,7 @@ public class IssueTests
     }
 
     /// <summary>
-    /// Job 7: the detail's reads (comments, viewpoint with its snapshot file, log, linked
+    /// The detail's reads (comments, viewpoint with its snapshot file, log, linked
     /// documents, sub tasks), then a comment that joins the issue and its log.
     /// </summary>
     [Fact]
@@ -148,7 +148,7 @@ public class IssueTests
     }
 
     /// <summary>
-    /// Job 8: create an issue, add its viewpoint, edit it and change its status; the log records
+    /// Create an issue, add its viewpoint, edit it and change its status; the log records
     /// each change.
     /// </summary>
     [Fact]

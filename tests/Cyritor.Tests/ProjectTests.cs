@@ -12,7 +12,7 @@ namespace Cyritor.Tests;
 public class ProjectTests
 {
     /// <summary>
-    /// Job 2: the project list, the selection's steps, and the labels the container page needs.
+    /// The project list, the selection's steps, and the labels the container page needs.
     /// Deleted collaborators are left out of CurrentProject.UserPreviews.
     /// </summary>
     [Fact]
@@ -54,7 +54,7 @@ public class ProjectTests
     }
 
     /// <summary>
-    /// Job 3 and 4: the container's folder tree and its models, each file of a model, so an older
+    /// The container's folder tree and its models, each file of a model, so an older
     /// version can be chosen.
     /// </summary>
     [Fact]
@@ -71,7 +71,7 @@ public class ProjectTests
     }
 
     /// <summary>
-    /// Job 4: GetModelPathAsync downloads a model's file under its name, and only once.
+    /// GetModelPathAsync downloads a model's file under its name, and only once.
     /// </summary>
     [Fact]
     public async Task ModelFileIsDownloadedOnce()

@@ -10,7 +10,7 @@ namespace Cyritor.Tests;
 public class SignInTests
 {
     /// <summary>
-    /// Job 1: sign in, then SyncService.InitUserAsync gives the current user.
+    /// Sign in, then SyncService.InitUserAsync gives the current user.
     /// </summary>
     [Fact]
     public async Task SignInGivesTheCurrentUser()
@@ -23,7 +23,7 @@ public class SignInTests
     }
 
     /// <summary>
-    /// Job 1a: the update notice, then the remembered sign-in in a new controller on the same
+    /// The update notice, then the remembered sign-in in a new controller on the same
     /// AppPath; signing out forgets it.
     /// </summary>
     [Fact]

@@ -14,7 +14,7 @@ namespace Cyritor.Tests;
 public class SyncTests
 {
     /// <summary>
-    /// Job 12: another signed-in client creates and changes an issue of the open project; the
+    /// Another signed-in client creates and changes an issue of the open project; the
     /// SyncService raises IssueUpdated for each.
     /// </summary>
     [Fact]
@@ -65,7 +65,7 @@ public class SyncTests
     }
 
     /// <summary>
-    /// Job 12, the other kinds of notice: a tag, a folder, the project and the user changed by
+    /// The other kinds of notice: a tag, a folder, the project and the user changed by
     /// another client, and a document uploaded and imported, each reach their event.
     /// </summary>
     [Fact]
