@@ -9,12 +9,12 @@ namespace Cyritor.Events
     /// </summary>
     public class UpdateModelEventArgs : EventArgs
     {
-        public UpdateModelEventArgs(System.Collections.Generic.IReadOnlyList<ModelFilePreviewDto> models) 
+        public UpdateModelEventArgs(IReadOnlyList<ModelFilePreviewDto> models) 
         {
             this.Models = models;
         }
 
-        public System.Collections.Generic.IReadOnlyList<ModelFilePreviewDto> Models { get; }
+        public IReadOnlyList<ModelFilePreviewDto> Models { get; }
 
     }
 }

@@ -1,6 +1,8 @@
 #region Related components
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Cyritor.Controller;
 using Cyritor.Events;
 using Cyritor.Interface;
@@ -20,22 +22,22 @@ namespace Cyritor.Services
     /// Keeps the current user and open project in step with server change notices and raises one
     /// event per changed kind of data. Subscriptions are made once and kept until Dispose.
     /// </summary>
-    public class SyncService : ISyncService, System.IDisposable
+    public class SyncService : ISyncService, IDisposable
     {
         private readonly IApiService m_apiService;
-        private System.IDisposable m_projectRelatedChangeHandler;
-        private System.IDisposable m_userRelatedChangeHandler;
-        private System.IDisposable m_userAddedProjectHandler;
-        private System.IDisposable m_userRemovedProjectHandler;
+        private IDisposable m_projectRelatedChangeHandler;
+        private IDisposable m_userRelatedChangeHandler;
+        private IDisposable m_userAddedProjectHandler;
+        private IDisposable m_userRemovedProjectHandler;
 
-        public event System.EventHandler<UserUpdatedEventArgs>? CurrentUserUpdated;
-        public event System.EventHandler<UpdateIssueEventArgs>? IssueUpdated;
-        public event System.EventHandler<UpdateModelEventArgs>? ModelUpdated;
-        public event System.EventHandler<UpdateDocumentVersionEventArgs>? DocumentVersionUpdated;
-        public event System.EventHandler<UpdateTagsEventArgs>? TagUpdated;
-        public event System.EventHandler<System.EventArgs>? FolderUpdated;
-        public event System.EventHandler<UpdateProcessEventArgs>? ProcessUpdated;
-        public event System.EventHandler<UpdateProjectEventArgs>? ProjectUpdated;
+        public event EventHandler<UserUpdatedEventArgs>? CurrentUserUpdated;
+        public event EventHandler<UpdateIssueEventArgs>? IssueUpdated;
+        public event EventHandler<UpdateModelEventArgs>? ModelUpdated;
+        public event EventHandler<UpdateDocumentVersionEventArgs>? DocumentVersionUpdated;
+        public event EventHandler<UpdateTagsEventArgs>? TagUpdated;
+        public event EventHandler<EventArgs>? FolderUpdated;
+        public event EventHandler<UpdateProcessEventArgs>? ProcessUpdated;
+        public event EventHandler<UpdateProjectEventArgs>? ProjectUpdated;
 
         public SyncService(CyritorController controller)
         {
@@ -56,7 +58,7 @@ namespace Cyritor.Services
         /// project current. The old project stops being watched only after the new one is watched,
         /// and not when both ids are the same.
         /// </summary>
-        public async System.Threading.Tasks.Task SetCurrentProjectAsync(ProjectDto project)
+        public async Task SetCurrentProjectAsync(ProjectDto project)
         {
             var oldProject = CurrentProject;
             CurrentProject = project;
@@ -91,7 +93,7 @@ namespace Cyritor.Services
         /// The user is loaded before watching starts, so the handlers below have an id to compare
         /// notices against.
         /// </summary>
-        public async System.Threading.Tasks.Task InitUserAsync()
+        public async Task InitUserAsync()
         {
             await UpdateCurrentUserAsync();
 
@@ -121,7 +123,7 @@ namespace Cyritor.Services
         /// Notices about other users are ignored; for the current user, membership is read again
         /// from the server.
         /// </summary>
-        private async System.Threading.Tasks.Task HandleUserAddedToProjectAsync(string userId, string projectId)
+        private async Task HandleUserAddedToProjectAsync(string userId, string projectId)
         {
             if (CurrentUser?.Id == userId)
             {
@@ -129,7 +131,7 @@ namespace Cyritor.Services
             }
         }
 
-        private async System.Threading.Tasks.Task HandleUserRemovedFromProjectAsync(string userId, string projectId)
+        private async Task HandleUserRemovedFromProjectAsync(string userId, string projectId)
         {
             if (CurrentUser?.Id == userId)
             {
@@ -137,7 +139,7 @@ namespace Cyritor.Services
             }
         }
 
-        private async System.Threading.Tasks.Task HandleUserChangedAsync(UserChangedDto dto)
+        private async Task HandleUserChangedAsync(UserChangedDto dto)
         {
             if (dto.UserId == CurrentUser?.Id)
             {
@@ -149,9 +151,9 @@ namespace Cyritor.Services
         /// Returns at once and does the work on a background task, so the sender never waits on it.
         /// An entry whose handling fails is logged, and the entries after it are still handled.
         /// </summary>
-        private System.Threading.Tasks.Task HandleProjectChangedSummaryAsync(ProjectSyncLogSummaryDto arg)
+        private Task HandleProjectChangedSummaryAsync(ProjectSyncLogSummaryDto arg)
         {
-            System.Threading.Tasks.Task.Run(async () =>
+            Task.Run(async () =>
             {
                 // Summaries that arrive late for a project that is no longer open are dropped.
                 if (CurrentProject == null || CurrentProject.Id != arg.ProjectId)
@@ -261,19 +263,19 @@ namespace Cyritor.Services
                 }
             });
 
-            return System.Threading.Tasks.Task.CompletedTask;
+            return Task.CompletedTask;
         }
 
         /// <summary>
         /// The event is raised on a pool thread, so subscribers must move to the UI thread
         /// themselves before touching controls.
         /// </summary>
-        private async System.Threading.Tasks.Task UpdateCurrentUserAsync()
+        private async Task UpdateCurrentUserAsync()
         {
             var user = await m_apiService.GetCurrentUserAsync();
             CurrentUser = user;
 
-            await System.Threading.Tasks.Task.Run(() =>
+            await Task.Run(() =>
             {
                 CurrentUserUpdated?.Invoke(this, new());
             });
@@ -282,46 +284,46 @@ namespace Cyritor.Services
         /// <summary>
         /// Subscribers receive the same list object that came with the summary.
         /// </summary>
-        private async System.Threading.Tasks.Task UpdateIssueAsync(System.Collections.Generic.List<string> issueIds,
+        private async Task UpdateIssueAsync(List<string> issueIds,
             OperationType operationType)
         {
-            await System.Threading.Tasks.Task.Run(() => { IssueUpdated?.Invoke(this, new(issueIds, operationType)); });
+            await Task.Run(() => { IssueUpdated?.Invoke(this, new(issueIds, operationType)); });
         }
 
-        private async System.Threading.Tasks.Task UpdateModelAsync(
-            System.Collections.Generic.IReadOnlyList<ModelFilePreviewDto> models)
+        private async Task UpdateModelAsync(
+            IReadOnlyList<ModelFilePreviewDto> models)
         {
-            await System.Threading.Tasks.Task.Run(() => { ModelUpdated?.Invoke(this, new(models)); });
+            await Task.Run(() => { ModelUpdated?.Invoke(this, new(models)); });
         }
 
-        private async System.Threading.Tasks.Task UpdateDocumentVersionAsync(
-            System.Collections.Generic.IReadOnlyList<DocumentVersionDto> dto)
+        private async Task UpdateDocumentVersionAsync(
+            IReadOnlyList<DocumentVersionDto> dto)
         {
-            await System.Threading.Tasks.Task.Run(() => { DocumentVersionUpdated?.Invoke(this, new(dto)); });
+            await Task.Run(() => { DocumentVersionUpdated?.Invoke(this, new(dto)); });
         }
 
-        private async System.Threading.Tasks.Task UpdateTagsInProjectAsync(
-            System.Collections.Generic.IReadOnlyList<LabelDto> labels)
+        private async Task UpdateTagsInProjectAsync(
+            IReadOnlyList<LabelDto> labels)
         {
-            await System.Threading.Tasks.Task.Run(() => { TagUpdated?.Invoke(this, new(labels)); });
+            await Task.Run(() => { TagUpdated?.Invoke(this, new(labels)); });
         }
 
-        private async System.Threading.Tasks.Task UpdateFolderAsync()
+        private async Task UpdateFolderAsync()
         {
-            await System.Threading.Tasks.Task.Run(() => { FolderUpdated?.Invoke(this, new()); });
+            await Task.Run(() => { FolderUpdated?.Invoke(this, new()); });
         }
 
-        private async System.Threading.Tasks.Task UpdateProcessAsync(
-            System.Collections.Generic.List<string> ids)
+        private async Task UpdateProcessAsync(
+            List<string> ids)
         {
-            await System.Threading.Tasks.Task.Run(() => { ProcessUpdated?.Invoke(this, new(ids)); });
+            await Task.Run(() => { ProcessUpdated?.Invoke(this, new(ids)); });
         }
 
         /// <summary>
         /// Replaces CurrentProject with a new copy from the server, then passes that copy to
         /// subscribers.
         /// </summary>
-        private async System.Threading.Tasks.Task UpdateProjectAsync()
+        private async Task UpdateProjectAsync()
         {
             if (CurrentProject == null)
             {
@@ -331,7 +333,7 @@ namespace Cyritor.Services
             var project = await IssueController.GetProjectDtoAsync(CurrentProject.Id).ConfigureAwait(false);
             CurrentProject = project;
 
-            await System.Threading.Tasks.Task.Run(() => { ProjectUpdated?.Invoke(this,new (project)); });
+            await Task.Run(() => { ProjectUpdated?.Invoke(this,new (project)); });
         }
 
         /// <summary>

@@ -99,7 +99,7 @@ namespace Cyritor.ViewModels
 			get; set;
 		}
 
-		public IReadOnlyList<Shared.Descriptors.LabelDto> WorkPhaseTypes { get; private set; }
+		public IReadOnlyList<LabelDto> WorkPhaseTypes { get; private set; }
 
 		public ObservableCollection<TagInfo> Tags
 		{
@@ -482,12 +482,12 @@ namespace Cyritor.ViewModels
 			return value;
 		}
 
-		private Shared.Descriptors.LabelDto GetPriority(string priority)
+		private LabelDto GetPriority(string priority)
 		{
 			return CyritorViewModel.Priorities.SingleOrDefault(p => p.Name == priority);
 		}
 
-		private Shared.Descriptors.LabelDto GetIssueType(string type)
+		private LabelDto GetIssueType(string type)
 		{
 			return CyritorViewModel.Types.SingleOrDefault(t => t.Name == type);
 		}
@@ -576,7 +576,7 @@ namespace Cyritor.ViewModels
 			Components = new ObservableCollection<Component>(Issue.Components);
 		}
 
-		private CheckItem GetDisciplineCheckItem(Shared.Descriptors.LabelDto d)
+		private CheckItem GetDisciplineCheckItem(LabelDto d)
 		{
 			return new CheckItem()
 			{
@@ -586,7 +586,7 @@ namespace Cyritor.ViewModels
 			};
 		}
 
-		private CheckItem GetBuildingCheckItem(Shared.Descriptors.LabelDto d)
+		private CheckItem GetBuildingCheckItem(LabelDto d)
 		{
 			return new CheckItem()
 			{
@@ -596,7 +596,7 @@ namespace Cyritor.ViewModels
 			};
 		}
 
-		private CheckItem GetFloorCheckItem(Shared.Descriptors.LabelDto d)
+		private CheckItem GetFloorCheckItem(LabelDto d)
 		{
 			return new CheckItem()
 			{
