@@ -187,7 +187,7 @@ namespace Cyritor.ViewModels
 				var folderDatas = new List<FolderData>();
 				foreach (var folder in allFolders)
 				{
-					var folderData = GenerateFolderDatas(folder);
+					var folderData = GenerateFolderData(folder);
 					folderDatas.Add(folderData);
 				}
 				FolderDatas = folderDatas;
@@ -198,7 +198,7 @@ namespace Cyritor.ViewModels
 			}
 		}
 
-		private FolderData GenerateFolderDatas(FolderDto folder)
+		private FolderData GenerateFolderData(FolderDto folder)
 		{
 			var folderData = new FolderData
 			                 {
@@ -210,7 +210,7 @@ namespace Cyritor.ViewModels
 				folderData.Children = new List<FolderData>();
 				foreach (var childFolder in folder.ChildFolders)
 				{
-					folderData.Children.Add(GenerateFolderDatas(childFolder));
+					folderData.Children.Add(GenerateFolderData(childFolder));
 				}
 			}
 			return folderData;

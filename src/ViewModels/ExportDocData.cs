@@ -248,7 +248,7 @@ namespace Cyritor.ViewModels
 					$"folder?includeDescendants=true&$filter=isTopLevel eq true").ConfigureAwait(false);
 				foreach (var folder in allFolders)
 				{
-					var folderData = GenerateFolderDatas(folder);
+					var folderData = GenerateFolderData(folder);
 					folderDatas.Add(folderData);
 				}
 
@@ -263,7 +263,7 @@ namespace Cyritor.ViewModels
 		/// <summary>
 		/// Recursive copy of the tree. Children stays null for a leaf folder, never an empty list.
 		/// </summary>
-		private FolderData GenerateFolderDatas(FolderDto folder)
+		private FolderData GenerateFolderData(FolderDto folder)
 		{
 			var folderData = new FolderData()
 			                 {
@@ -275,7 +275,7 @@ namespace Cyritor.ViewModels
 				folderData.Children = new List<FolderData>();
 				foreach (var childFolder in folder.ChildFolders)
 				{
-					folderData.Children.Add(GenerateFolderDatas(childFolder));
+					folderData.Children.Add(GenerateFolderData(childFolder));
 				}
 			}
 			return folderData;

@@ -448,7 +448,7 @@ namespace Cyritor.ViewModels
             // The continuation runs on the UI context, so the UI state and the messages are
             // touched on the UI thread. r.Result is false when fetching failed and the error was
             // logged.
-            await GetModelFilePath(models).ContinueWith(r =>
+            await FetchModelFilesAsync(models).ContinueWith(r =>
              {
                  m_parent.IsEnabled = true;
                  if (r.Result)
@@ -459,7 +459,7 @@ namespace Cyritor.ViewModels
              }, TaskScheduler.FromCurrentSynchronizationContext()).ConfigureAwait(false);
         }
 
-        private async Task<bool> GetModelFilePath(IEnumerable<ImportModelData> models)
+        private async Task<bool> FetchModelFilesAsync(IEnumerable<ImportModelData> models)
         {
             List<string> files = new();
             try

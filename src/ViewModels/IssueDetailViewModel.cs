@@ -659,7 +659,7 @@ public class IssueDetailViewModel :
             {
                 var issueLogs = await m_syncService.IssueController.GetIssueLogDtoAsync(Issue.IssueLogId).ConfigureAwait(false);
                 List<IssueHistory> histories = GetIssueHistories(issueLogs);
-                // The newest entries come first, while comments at 534 are sorted oldest first.
+                // The newest entries come first, while comments are sorted oldest first.
                 Histories = new ObservableCollection<IssueHistory>(histories.OrderByDescending(h => h.CreationDate));
             }
             catch (Exception ex)

@@ -348,7 +348,7 @@ namespace Cyritor.ViewModels
 			AddComponentCommand = new RelayCommand<object>(AddComponent);
 			SelectVisibilityCommand = new RelayCommand<object>(OnSelectVisibility);
 			RemoveComponentCommand = new RelayCommand<Component>(OnRemoveComponent);
-			RemoveItemCommand = new RelayCommand<object>(OnRemoveItem);
+			RemoveItemCommand = new RelayCommand<object>(OnRemoveReviewer);
 			RemoveDateCommand = new RelayCommand<string>(OnRemoveDate);
 
 
@@ -652,7 +652,7 @@ namespace Cyritor.ViewModels
 			Issue.Components = new HashSet<Component>(Components);
 		}
 
-		private void OnRemoveItem(object obj)
+		private void OnRemoveReviewer(object obj)
 		{
 			Reviewer = string.Empty;
 		}
