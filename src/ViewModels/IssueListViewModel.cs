@@ -280,7 +280,7 @@ public class IssueListViewModel : BaseViewModel
                 .ConfigureAwait(false))
             .FirstOrDefault(q => q.Type == QueryFilterType.Issue
                 && q.CreatorId == m_syncService.CurrentCollaborator.Id
-                && q.Name == "Revit-IssueFilter");
+                && q.Name == IssueFilterViewModel.ISSUEFILTERNAME);
        
         if (queryFilterDto != null)
         {
